@@ -92,6 +92,7 @@ internal static class HardwareProbe
         var manufacturer = "";
         var model = "";
         var serial = "";
+        var webcam = "";
         var chassisCodes = new List<int>();
 
         try
@@ -124,6 +125,11 @@ internal static class HardwareProbe
                     chassisCodes.AddRange(values.Select(value => (int)value));
                 }
             }
+
+            // Webcams are the Camera and Image class devices; the first one's name is shown.
+            using var cameraSearcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE PNPClass = 'Camera' OR PNPClass = 'Image'");
+            using var cameras = cameraSearcher.Get();
+            webcam = CleanIdentity(cameras.Cast<ManagementObject>().FirstOrDefault()?["Name"]);
         }
         catch
         {
@@ -139,7 +145,7 @@ internal static class HardwareProbe
         serial = FirstUseful(serial, Convert.ToString(Registry.GetValue(
             @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", "SystemSerialNumber", "")));
         var equipmentType = DetectEquipmentType(chassisCodes, model);
-        return new EquipmentIdentity(manufacturer, model, serial, equipmentType);
+        return new EquipmentIdentity(manufacturer, model, serial, equipmentType) { Webcam = FirstUseful(webcam, "Câmera integrada") };
     }
 
     /// <summary>

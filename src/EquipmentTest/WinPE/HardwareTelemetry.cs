@@ -250,15 +250,15 @@ internal sealed class HardwareTelemetry : IDisposable
         // Capacities, rate and voltage are divided by 1000 for Wh, W and V. Missing values become
         // 0 rather than null.
         return new BatteryTelemetry(
-            Percentage: Integer(basic, "EstimatedChargeRemaining"),
-            HealthPercentage: health,
+            ChargePercent: Integer(basic, "EstimatedChargeRemaining"),
+            HealthPercent: health,
             Charging: charging,
             State: state,
-            RemainingWh: (Integer(status, "RemainingCapacity") ?? 0) / 1000.0,
-            FullChargedWh: (fullCapacity ?? 0) / 1000.0,
-            DesignedWh: (designCapacity ?? 0) / 1000.0,
-            RateW: rate / 1000.0,
-            VoltageV: (Integer(status, "Voltage") ?? 0) / 1000.0,
+            CurrentCapacityWh: (Integer(status, "RemainingCapacity") ?? 0) / 1000.0,
+            FullChargeCapacityWh: (fullCapacity ?? 0) / 1000.0,
+            DesignCapacityWh: (designCapacity ?? 0) / 1000.0,
+            RateWatts: rate / 1000.0,
+            VoltageVolts: (Integer(status, "Voltage") ?? 0) / 1000.0,
             CycleCount: cycles);
     }
 

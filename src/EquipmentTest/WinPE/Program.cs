@@ -63,8 +63,8 @@ static class Program
                 ? Path.GetFullPath(args[shotArg + 1])
                 : Path.Combine(AppContext.BaseDirectory, "LORVIMEX-QuickTest-preview.png");
             Directory.CreateDirectory(Path.GetDirectoryName(screenshotPath)!);
-            using var form = new QuickTestForm(true, showAio: false, startFullScreen: false,
-                windowedPreview: true);
+            using var form = new QuickTestForm(true, kiosk: false, startFullScreen: false,
+                screenshot: true);
             if (ParseScreenshotSize(args) is { } requestedSize)
                 form.ClientSize = requestedSize;
             // After the form is shown it waits 2.2 s and captures the client area into the PNG. A
@@ -113,7 +113,7 @@ static class Program
                 ? "Mini PC" : processName.Contains("Desktop", StringComparison.OrdinalIgnoreCase)
                 ? "Desktop" : null;
             Application.Run(new QuickTestForm(preview, showAio, initialSettings.FullScreen,
-                forcedKeyboard: forcedKeyboard));
+                forcedEquipmentType: forcedKeyboard));
         }
     }
 

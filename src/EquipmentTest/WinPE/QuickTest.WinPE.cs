@@ -51,6 +51,12 @@ internal sealed record EquipmentIdentity(string Manufacturer, string Model, stri
     public bool IsDesktop => EquipmentType is "Desktop" or "Mini PC";
     [System.Text.Json.Serialization.JsonIgnore]
     public bool IsAllInOne => EquipmentType == "All in One";
+    /// <summary>
+    /// The webcam's name for the camera status, or the picker's "Câmera integrada" when none is
+    /// named.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Webcam { get; init; } = "Câmera integrada";
 }
 
 internal sealed class EmbeddedPrintAgentHost : IDisposable

@@ -274,10 +274,10 @@ internal sealed partial class QuickTestForm : Form
             var preview = _cameraPreview;
             preview.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             preview.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
-            // Zoom mode scales the frame to fit the box and keeps its aspect ratio. OnCameraPaint
-            // then draws over each frame.
+            // Zoom mode scales the frame to fit the box and keeps its aspect ratio.
+            // DrawCameraPlaceholder draws the camera icon while no frame is shown.
             _camera.Dock = DockStyle.Fill; _camera.BackColor = Theme.Background; _camera.SizeMode = PictureBoxSizeMode.Zoom;
-            _camera.Paint += OnCameraPaint;
+            _camera.Paint += DrawCameraPlaceholder;
             preview.Controls.Add(_camera, 0, 0);
             _cameraStatus.Dock = DockStyle.Fill; _cameraStatus.Font = Theme.Font(6.4f, FontStyle.Bold);
             preview.Controls.Add(_cameraStatus, 0, 1);
@@ -294,7 +294,7 @@ internal sealed partial class QuickTestForm : Form
             // The list has a single entry, and the handler does not read which item was chosen.
             // Each committed selection just asks the camera service to move to its next device.
             cameras.Items.Add("Câmera integrada"); cameras.SelectedIndex = 0;
-            cameras.SelectionChangeCommitted += (_, _) => _cameraService.NextCamera();
+            cameras.SelectionChangeCommitted += (_, _) => { _cameraFrames = 0; _bestCameraOpenCv = 0; _cameraService.NextCamera(); };
             controls.Controls.Add(cameras, 0, 0);
             _microphone.Dock = DockStyle.Fill; _microphone.Margin = new Padding(4, 6, 2, 6);
             controls.Controls.Add(_microphone, 0, 1);

@@ -75,7 +75,7 @@ internal sealed partial class QuickTestForm :Form
     /// with an 8 px gap, or is right-aligned 10 px from the edge without ever overlapping the
     /// title. Example: width 300 and subtitle width 80 give Left = max(label.Right + 8, 210).
     /// </summary>
-    private static Panel Card(string title,string subtitle,bool subtitleRight=false)
+    private static Panel Card(string title,string subtitle="",bool subtitleRight=false)
     {
         var card=new GlowCardPanel{BackColor=Theme.Surface,Padding=new Padding(1),AccentStart=System.Drawing.Color.FromArgb(145,Theme.Cyan),AccentEnd=System.Drawing.Color.FromArgb(145,Theme.Purple),Radius=10};
 
@@ -106,11 +106,12 @@ internal sealed partial class QuickTestForm :Form
         // status text. After each accepted frame, camera evaluation continues.
         _cameraService.FrameReady+=(bitmap,metrics)=>SafeUi(()=>{
             bool first=_cameraFrames==0;
-            _cameraFrames++;_bestCameraOpenCv=Math.Max(_bestCameraOpenCv,metrics.OpenCvSignal);
+            _cameraFrames++;
             // When the counter starts at zero while a best frame is already held, that frame is
             // shown again before the new one is processed.
             if(_bestCameraFrame!=null && first)ReplacePictureImage(_cameraPreview,_bestCameraFrame,true);
             else if(_bestCameraFrame!=null && metrics.OpenCvSignal<=_bestCameraOpenCv) {bitmap.Dispose();return;}
+            _bestCameraOpenCv=Math.Max(_bestCameraOpenCv,metrics.OpenCvSignal);
             // A clone is stored because the incoming bitmap is handed to the preview.
             _bestCameraFrame=(System.Drawing.Bitmap)bitmap.Clone();
             ReplacePictureImage(_cameraPreview,bitmap,true);
@@ -246,8 +247,8 @@ internal sealed partial class QuickTestForm :Form
     }
     private void PointerChanged(PointerStroke stroke)=>SafeUi(()=>
     {
-        if(_pointerMode==PointerMode.TouchPad)_touchpadSurface.Feed(stroke);
-        var indicators=_pointerMode==PointerMode.TouchPad?_touchpadIndicators:_trackPointIndicators;
+        if(_pointerMode==PointerMode.Touchpad)_touchpadSurface.Feed(stroke);
+        var indicators=_pointerMode==PointerMode.Touchpad?_touchpadIndicators:_trackPointIndicators;
         if(stroke.Moved)
         {
             // Travel adds up the absolute deltas across calls and is not reset here. For example,
@@ -264,13 +265,13 @@ internal sealed partial class QuickTestForm :Form
         if(stroke.MiddleDown)MarkPointer(indicators,"middle");
         if(stroke.Wheel)MarkPointer(indicators,"wheel");
         // The extra button counts as wheel on a touchpad and as middle on a trackpoint.
-        if(stroke.ExtraDown)MarkPointer(indicators,_pointerMode==PointerMode.TouchPad?"wheel":"middle");
+        if(stroke.ExtraDown)MarkPointer(indicators,_pointerMode==PointerMode.Touchpad?"wheel":"middle");
         // Only indicators whose Tag is true are counted. Only touchpad mode records an automatic
         // result, and only once every indicator has passed.
         int passed=indicators.Values.Count(label=>Equals(label.Tag,true));
-        _pointerStatus.Text=$"{(_pointerMode==PointerMode.TouchPad?"TOUCHPAD":"TRACKPOINT")} · {passed}/{indicators.Count} funções";
+        _pointerStatus.Text=$"{(_pointerMode==PointerMode.Touchpad?"TOUCHPAD":"TRACKPOINT")} · {passed}/{indicators.Count} funções";
         _pointerStatus.ForeColor=passed==indicators.Count?Theme.Green:Theme.Cyan;
-        if(_pointerMode==PointerMode.TouchPad&&passed==indicators.Count)SetAutomaticResult("touchpad_buttons",true,"Botões esquerdo e direito detectados");
+        if(_pointerMode==PointerMode.Touchpad&&passed==indicators.Count)SetAutomaticResult("touchpad_buttons",true,"Botões esquerdo e direito detectados");
     });
     /// <summary>
     /// Unknown ids are ignored. Setting Tag to true is what marks the function as passed.

@@ -174,6 +174,7 @@ void ConfirmFn(string evidence)
         _pointerStatus.ForeColor = Theme.Cyan;
         if (!_identity.IsDesktop)
         {
+            _cameraFrames = 0; _bestCameraOpenCv = 0;
             _cameraService.Start();
             _microphoneService.Start();
         }

@@ -49,6 +49,7 @@ internal sealed partial class QuickTestForm : Form
             var currentImage = _camera.Image;
             _camera.Image = null;
             currentImage?.Dispose();
+            _bestCameraFrame?.Dispose();
         }
 
         base.Dispose(disposing);
@@ -198,6 +199,31 @@ internal sealed partial class QuickTestForm : Form
         // another try.
         Close();
     }
+
+    /// <summary>
+    /// Shows the image in the picture box inside the container and, when asked, disposes the image
+    /// it replaces.
+    /// </summary>
+    private static void ReplacePictureImage(Control container, Image image, bool disposePrevious)
+    {
+        var picture = container.Controls.OfType<PictureBox>().First();
+        var previous = picture.Image;
+        picture.Image = image;
+        if (disposePrevious && previous is not null && !ReferenceEquals(previous, image)) previous.Dispose();
+    }
+
+    /// <summary>
+    /// Approves the webcam once a real image has arrived: the best frame's mean gray level is above
+    /// BlackFrameLevel. A black frame, such as a covered or dead sensor gives, sets nothing, as the
+    /// microphone sets nothing below its threshold.
+    /// </summary>
+    private void ContinueCameraEvaluation()
+    {
+        if (_bestCameraOpenCv > BlackFrameLevel)
+            SetAutomaticResult("webcam", true, $"Imagem recebida · OpenCV {_bestCameraOpenCv:0.0} · {_cameraFrames} frames");
+    }
+
+    private const double BlackFrameLevel = 12;
 
     /// <summary>
     /// Draws a camera icon centred in the client area, and only while no frame is shown. Each shape

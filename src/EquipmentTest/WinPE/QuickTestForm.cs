@@ -55,9 +55,9 @@ internal sealed partial class QuickTestForm : Form
     private readonly Label _accountLabel = new();
     private readonly Label _footerStatus = new();
     /// <summary>
-    /// Placeholder text shown until the real hardware summary has been read.
+    /// Null until ReadHardware has read the real hardware summary.
     /// </summary>
-    private HardwareSummary _hardware = new() { Processor = "Lendo...", Memory = "Lendo...", Disk = "Lendo..." };
+    private HardwareSummary? _hardware;
     private bool _syncing;
     private bool _fullScreen;
     private QuickTestSettings _settings;
@@ -94,6 +94,12 @@ internal sealed partial class QuickTestForm : Form
     private readonly RoundedKeyLabel _fnKey = new();
     private readonly Label _pointerStatus = StatusLabel("Modo TOUCHPAD · mova e pressione os botões");
     private readonly Label _cameraStatus = StatusLabel("Abrindo webcam...");
+    /// <summary>
+    /// Frames and best OpenCV reading since the camera last started, and a copy of the best frame.
+    /// </summary>
+    private int _cameraFrames;
+    private double _bestCameraOpenCv;
+    private Bitmap? _bestCameraFrame;
     private readonly Label _microphoneStatus = StatusLabel("Abrindo microfone...");
     private readonly Label _usbStatus = StatusLabel("Remova e conecte o pendrive em cada porta");
     private readonly Label _audioStatus = StatusLabel("Iniciando som contínuo...");

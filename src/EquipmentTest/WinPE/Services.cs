@@ -216,7 +216,7 @@ internal sealed class MicrophoneService : IDisposable
     public void Dispose() => Stop();
 }
 
-internal sealed record CameraMetrics(int Frames, double Fps, double Brightness, int DeviceIndex, int DeviceCount);
+internal sealed record CameraMetrics(int Frames, double Fps, double OpenCvSignal, int DeviceIndex, int DeviceCount);
 /// <summary>
 /// Pairs a device index with the backend that opened it during discovery.
 /// </summary>

@@ -249,17 +249,17 @@ internal sealed class SettingsForm : Form
             var settings = _current with
             {
                 StartWithWindows = _startWithWindows.Checked,
-                FullScreen = _fullScreen.Checked
+                FullScreen = _fullScreen.Checked,
+                // The fallbacks, 0 and "Dark", are the same defaults the combos use when the stored
+                // value is not recognized.
+                InterfaceScalePercent = _interfaceScale.SelectedItem is ScaleChoice scale ? scale.Percent : 0,
+                ColorTheme = _colorTheme.SelectedItem is ThemeChoice theme ? theme.Value : "Dark",
+                EmbeddedPrintAgentEnabled = _embeddedPrintAgent.Checked,
+                // Printer names are trimmed, so a name typed with surrounding spaces is stored without
+                // them.
+                AssetPrinterName = _assetPrinter.Text.Trim(),
+                DefectPrinterName = _defectPrinter.Text.Trim()
             };
-            // The fallbacks, 0 and "Dark", are the same defaults the combos use when the stored
-            // value is not recognized.
-            settings.InterfaceScalePercent = _interfaceScale.SelectedItem is ScaleChoice scale ? scale.Percent : 0;
-            settings.ColorTheme = _colorTheme.SelectedItem is ThemeChoice theme ? theme.Value : "Dark";
-            settings.EmbeddedPrintAgentEnabled = _embeddedPrintAgent.Checked;
-            // Printer names are trimmed, so a name typed with surrounding spaces is stored without
-            // them.
-            settings.AssetPrinterName = _assetPrinter.Text.Trim();
-            settings.DefectPrinterName = _defectPrinter.Text.Trim();
             return settings;
         }
     }
