@@ -101,6 +101,14 @@ static class Program
         else
         {
             bool preview = args.Contains("--preview", StringComparer.OrdinalIgnoreCase);
+            // The normal start runs the WinPE bootstrap behind the splash, then asks for a login
+            // when no session is saved; closing the login keeps the portable mode.
+            if (!preview)
+            {
+                using (var splash = new SplashForm()) splash.ShowDialog();
+                if (!initialSettings.HasPersistentSession)
+                    using (var login = new LoginForm(initialSettings)) login.ShowDialog();
+            }
             // The AIO option appears only under WinPE and never in preview mode.
             bool showAio = WinPeBootstrap.IsWinPe && !preview;
             string processName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");

@@ -122,7 +122,9 @@ internal sealed partial class QuickTestForm : Form
         _connectionIndicator.AccessibleName = "Modo portátil local";
         _accountLabel.AutoSize = false;
         _accountLabel.Dock = DockStyle.Fill;
-        _accountLabel.Text = _preview ? "TÉCNICO DE PRÉVIA" : "PORTÁTIL · SEM LOGIN";
+        _accountLabel.Text = _preview ? "TÉCNICO DE PRÉVIA" : _settings.HasPersistentSession ? _settings.TechnicianFullName.ToUpperInvariant() : "PORTÁTIL · SEM LOGIN";
+        // A click on the signed-in technician's name offers to log out.
+        _accountLabel.Click += (_, _) => { if (_settings.HasPersistentSession) LogoutAccount(); };
         _accountLabel.ForeColor = Theme.Text;
         _accountLabel.Font = Theme.Font(7.2f, FontStyle.Bold);
         _accountLabel.TextAlign = ContentAlignment.MiddleLeft;

@@ -296,7 +296,7 @@ void ConfirmFn(string evidence)
         // approved and 1 rejected gives 2 pending and red text; red takes precedence whenever
         // anything is rejected.
         int pending = _results.Count - approved - rejected;
-        var pendingSync = 0;
+        var pendingSync = _portal.PendingCount;
         _footerStatus.Text = $"{_results.Count} testes · {approved} aprovados · {rejected} reprovados · {pending} pendentes" + (pendingSync > 0 ? $"  ·  {pendingSync} aguardando sincronização" : "");
         _footerStatus.ForeColor = rejected > 0 ? Theme.Red : pending == 0 ? Theme.Green : Theme.Text;
     }

@@ -42,6 +42,7 @@ internal sealed partial class QuickTestForm : Form
             _networkMonitor.Dispose();
             _telemetryTimer.Dispose();
             _portal.Dispose();
+            _printAgent.Dispose();
             _cpuStress.Dispose();
             _telemetry.Dispose();
             // The frame is detached from the picture box before it is disposed, so the control
@@ -187,6 +188,8 @@ internal sealed partial class QuickTestForm : Form
             }
             // Rethrows the last folder's error so the outer message shows why saving failed.
             if (savedPath is null) throw lastError ?? new IOException("Nenhuma pasta de relatório disponível.");
+            // The outbox copy is what the next portal sync sends.
+            await _portal.QueueFirstAsync(reportData);
             MessageBox.Show(this, "Teste salvo em:\n" + savedPath, "Finalização", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception exception)

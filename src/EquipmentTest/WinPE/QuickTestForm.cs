@@ -44,6 +44,7 @@ internal sealed partial class QuickTestForm : Form
     private readonly bool _kiosk;
     private readonly bool _screenshot;
     private readonly PortalSyncService _portal = new();
+    private readonly EmbeddedPrintAgentHost _printAgent = new();
     /// <summary>
     /// Test results keyed by name; lookups ignore case, so keys that differ only in case share one
     /// entry.
