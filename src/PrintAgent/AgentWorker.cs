@@ -155,7 +155,9 @@ public sealed class AgentWorker : IDisposable
     public void Dispose()
     {
         Stop();
-        // The loop task is not awaited before the token source is disposed.
+        // The loop task is not awaited before the token source is disposed. Dropping it makes a
+        // second Dispose, as Mono's Application.Exit gives a closed form, a no-op.
         _cts?.Dispose();
+        _cts = null;
     }
 }
