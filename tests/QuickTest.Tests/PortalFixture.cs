@@ -14,7 +14,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
-namespace QuickTest.Tests;
+namespace Lorvimex.QuickTest.Tests;
 
 [CollectionDefinition("Portal")]
 public sealed class PortalCollection : ICollectionFixture<PortalFixture>;

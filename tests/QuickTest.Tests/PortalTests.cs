@@ -9,7 +9,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
 
-namespace QuickTest.Tests;
+namespace Lorvimex.QuickTest.Tests;
 
 [Collection("Portal")]
 public sealed class PortalTests : IDisposable

@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace QuickTest.Tests;
+namespace Lorvimex.QuickTest.Tests;
 
 public class PrinterEngineTests
 {

@@ -1,4 +1,4 @@
-namespace QuickTest.Tests;
+namespace Lorvimex.QuickTest.Tests;
 
 public class ServicesTests
 {

@@ -1,0 +1,439 @@
+/*
+ * One test per job of LORVIMEX QuickTest that runs here (shared/JOBS.md), through the program's own
+ * code as Program joins it: the self-test and the screenshot as processes of the built program,
+ * the windows in this process on the tests' window thread (FormHarness), clicked through their own
+ * handlers. Windows start the network monitor, so these tests run inside the run's own network
+ * namespace (test.sh). They read and write Data/, Reports/ and the Run value beside the test host
+ * (the .exe that Application.ExecutablePath names), hence the "Settings" collection.
+ */
+using System.Diagnostics;
+using System.Text.Json;
+using static Lorvimex.QuickTest.Tests.FormHarness;
+
+namespace Lorvimex.QuickTest.Tests;
+
+[Collection("Settings")]
+public sealed class QuickTestJobTests
+{
+    /// <summary>
+    /// The copy beside the tests and the assemblies it loads; the test runner's shadow copy of it
+    /// sits alone in a folder of its own.
+    /// </summary>
+    private static readonly string Program = Path.Combine(AppContext.BaseDirectory, "LORVIMEX-QuickTest.exe");
+
+    private static Process RunProgram(params string[] arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo("mono", $"\"{Program}\" {string.Join(" ", arguments)}")
+        {
+            UseShellExecute = false,
+            WorkingDirectory = Path.GetDirectoryName(Program)!
+        })!;
+        if (!process.WaitForExit(90_000)) { process.Kill(); throw new TimeoutException("QuickTest did not end."); }
+        return process;
+    }
+
+    [Fact]
+    public void SelfTest_StopsAtTheUsbEnumerationUnderMono()
+    {
+        var result = Path.Combine(Path.GetDirectoryName(Program)!, "self-test-result.json");
+        File.Delete(result);
+        try
+        {
+            using var process = RunProgram("--self-test");
+
+            // The keyboard map, pointer decoding and speaker signal pass; WMI then throws.
+            Assert.Equal(1, process.ExitCode);
+            Assert.Contains("System.NotImplementedException", File.ReadAllText(result));
+            Assert.Contains("UsbMonitor.Enumerate", File.ReadAllText(result));
+        }
+        finally { File.Delete(result); }
+    }
+
+    [Fact]
+    public void SettingsPreview_SavesNothing()
+    {
+        var before = SettingsSnapshot.Take();
+        var settings = QuickTestSettingsStore.Load();
+        Run(() => new SettingsForm(settings, preview: true), form =>
+        {
+            Get<CheckBox>(form, "_startWithWindows").Checked = !settings.StartWithWindows;
+            Get<ComboBox>(form, "_colorTheme").SelectedIndex = 1;
+            Click(form, "SALVAR");
+
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+            Assert.Equal("Light", form.SelectedSettings.ColorTheme);
+        });
+        Assert.Equal(before, SettingsSnapshot.Take());
+    }
+
+    [Fact]
+    public void Screenshot_WritesAPngOfTheRequestedSize()
+    {
+        var image = Path.Combine(Path.GetTempPath(), $"quicktest-{Guid.NewGuid():N}.png");
+        try
+        {
+            using var process = RunProgram("--screenshot", $"\"{image}\"", "--size", "1280x720");
+
+            Assert.False(File.Exists(image + ".error.txt"), File.Exists(image + ".error.txt") ? File.ReadAllText(image + ".error.txt") : "");
+            using var png = new Bitmap(image);
+            Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, png.RawFormat);
+            Assert.Equal(new Size(1280, 720), png.Size);
+            // The window itself, not an empty capture: its cards and texts give many colours.
+            var colours = Enumerable.Range(0, 64 * 36).Select(cell => png.GetPixel(cell % 64 * 20, cell / 64 * 20)).Distinct().Count();
+            Assert.True(colours > 20, $"{colours} colours");
+        }
+        finally { File.Delete(image); File.Delete(image + ".error.txt"); }
+    }
+
+    private static readonly string[] CardTitles =
+    [
+        "TECLADO", "CPU STRESS", "BATERIA", "TESTE DE IMAGEM", "INSPEÇÃO FÍSICA", "WEBCAM E MICROFONE", "USB",
+        "ALTO-FALANTES", "POWER E VÍDEO", "BOTÃO POWER", "SAÍDAS DE VÍDEO", "WI-FI E ETHERNET", "ETHERNET"
+    ];
+
+    [Theory]
+    [InlineData(null, "TECLADO CPU STRESS BATERIA TESTE DE IMAGEM INSPEÇÃO FÍSICA WEBCAM E MICROFONE USB ALTO-FALANTES WI-FI E ETHERNET",
+        "keyboard touchpad_buttons cpu cooler battery screen webcam microphone usb speakers wireless ethernet")]
+    [InlineData("All in One", "TESTE DE IMAGEM INSPEÇÃO FÍSICA WEBCAM E MICROFONE USB ALTO-FALANTES POWER E VÍDEO WI-FI E ETHERNET",
+        "screen webcam microphone usb speakers power_button hdmi displayport vga wireless ethernet")]
+    [InlineData("Desktop", "USB BOTÃO POWER SAÍDAS DE VÍDEO ETHERNET", "usb power_button hdmi displayport vga ethernet")]
+    [InlineData("Mini PC", "USB BOTÃO POWER SAÍDAS DE VÍDEO WI-FI E ETHERNET", "usb power_button hdmi displayport vga wireless ethernet")]
+    public void Start_LaysOutTheWindowForTheIdentity(string? forcedType, string cards, string results)
+    {
+        // The preview's own identity is a notebook.
+        Run(() => new QuickTestForm(true, forcedEquipmentType: forcedType), form =>
+        {
+            var titles = All(form).OfType<GlowCardPanel>().SelectMany(card => card.Controls.OfType<Label>()).Select(label => label.Text).ToList();
+            Assert.Equal(cards, string.Join(" ", CardTitles.Where(titles.Contains)));
+            Assert.Equal(results, string.Join(" ", Results(form).Keys));
+        });
+    }
+
+    [Fact]
+    public void Keyboard_MarksKeysProfilesFnAndVerdict()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var status = Get<Label>(form, "_keyboardStatus");
+            var keys = Get<Dictionary<int, RoundedKeyLabel>>(form, "_keyLabels");
+            // Raw input, as KeyboardInput reports it: A (0x1E) pressed, then released.
+            Call(form, "KeyboardPressed", new KeyboardStroke(0x1E, 0x41));
+            Assert.Equal(Theme.Yellow, keys[0x1E].BackColor);
+            Call(form, "KeyboardReleased", new KeyboardStroke(0x1E, 0x41));
+            Assert.Equal(Theme.GreenDark, keys[0x1E].BackColor);
+            Assert.StartsWith("1 / 73 esperadas · 0 extras · ABNT2 · Fn use", status.Text);
+
+            // A right click marks Q absent; the map is rebuilt and A stays tested.
+            Call(keys[0x10], "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0));
+            Assert.StartsWith("1 / 72 esperadas", status.Text);
+            Assert.Equal(Color.FromArgb(55, Theme.KeyPending), keys[0x10].BackColor);
+            Assert.Equal(Theme.GreenDark, keys[0x1E].BackColor);
+
+            Click(form, "Fn");
+            Assert.Equal("Fn ✓", Get<RoundedKeyLabel>(form, "_fnKey").Text);
+            Assert.EndsWith("Fn OK", status.Text);
+
+            // The compact US profile drops the ABNT2 key beside left Shift and starts over.
+            Get<ComboBox>(form, "_keyboardProfilePicker").SelectedIndex = 2;
+            Assert.False(keys.ContainsKey(86));
+            Assert.StartsWith("0 / 72 esperadas · 0 extras · US · Fn use", status.Text);
+
+            Click(form, "REPROVAR TECLADO");
+            Assert.Equal(DiagnosticState.Rejected, State(form, "keyboard"));
+            Click(form, "APROVAR TECLADO");
+            Assert.Equal(DiagnosticState.Approved, State(form, "keyboard"));
+        });
+    }
+
+    [Fact]
+    public void CpuStress_StartsStopsAndApprovesTheCpu()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var button = Get<Button>(form, "_cpuStressButton");
+            Click(button);
+            Assert.True(Get<CpuStressRunner>(form, "_cpuStress").Running);
+            Assert.Equal("PARAR", button.Text);
+            Assert.Equal(DiagnosticState.Pending, State(form, "cpu"));
+
+            Click(button);
+            Assert.Equal("INICIAR", button.Text);
+            Assert.Equal(new TestResult("cpu", "CPU Stress", DiagnosticState.Approved, "Stress encerrado pelo técnico", "Funcional"), Results(form)["cpu"]);
+            Call(form, "RefreshTelemetry");
+            Assert.Equal("CPU STRESS TESTADO", Get<Label>(form, "_cpuLoadValue").Text);
+        });
+    }
+
+    [Theory]
+    [InlineData("APROVAR", "Approved")]
+    [InlineData("REPROVAR", "Rejected")]
+    [InlineData(null, "Pending")]
+    public void ImageTest_ShowsTheColoursAndRecordsTheAnswer(string? answer, string expected)
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var colours = new List<Color>();
+            Answer<ImageTestForm>(dialog =>
+            {
+                // The arrow key skips each five-second colour; Esc leaves without an answer.
+                for (var colour = 0; colour < 5 && answer is not null; colour++)
+                {
+                    colours.Add(dialog.BackColor);
+                    Call(dialog, "ProcessCmdKey", new Message(), Keys.Right);
+                }
+                if (answer is null) Call(dialog, "ProcessCmdKey", new Message(), Keys.Escape);
+                else Click(dialog, answer);
+            });
+            Click(form, "⛶  INICIAR TELA");
+
+            Assert.Equal(answer is null ? [] : new[] { Color.Black, Color.White, Color.Red, Color.Lime, Color.Blue }, colours);
+            Assert.Equal(expected, State(form, "screen").ToString());
+        });
+    }
+
+    [Theory]
+    [InlineData("OUTROS", "hdmi", "vga", "Funcional", 22)]
+    [InlineData("VISUAL", "palmrest", "lid", "Visual", 18)]
+    public void Inspection_RecordsEachListedDefect(string button, string defect, string sound, string evidence, int total)
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            Answer<Form>(dialog =>
+            {
+                // OUTROS: the defect's SIM; VISUAL: a click on the drawing's palmrest band.
+                if (dialog is VisualInspectionForm)
+                {
+                    var drawing = All(dialog).OfType<EquipmentDrawing>().Single();
+                    Call(drawing, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, drawing.Width / 2, (int)(drawing.Height * .8), 0));
+                }
+                else Click(Find<Button>(All(dialog).OfType<YesNoSelector>().Single(selector => All(selector).Any(label => label.Text == "HDMI com defeito")), "SIM"));
+                Click(All(dialog).OfType<Button>().Single(save => save.Text.StartsWith("SALVAR INSPEÇÃO")));
+            }, dialog => dialog is ToggleInspectionForm or VisualInspectionForm);
+            Click(form, button);
+
+            Assert.Equal((DiagnosticState.Rejected, evidence), (Results(form)[defect].State, Results(form)[defect].EvidenceType));
+            Assert.Equal(DiagnosticState.Approved, State(form, sound));
+            // Every listed item is written: the ones not seeded before add to the total.
+            Assert.StartsWith($"{total} testes · ", Get<Label>(form, "_footerStatus").Text);
+            Assert.Contains(" · 1 reprovados · ", Get<Label>(form, "_footerStatus").Text);
+        });
+    }
+
+    [Fact]
+    public void Speakers_ButtonsReachThePlayerAndRecordTheVerdict()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var card = Card(form, "ALTO-FALANTES");
+            // Playback goes through winmm, absent here: the player reports it and the button stays.
+            Click(card, "◁ ESQ.");
+            Assert.StartsWith("Falha ao abrir alto-falantes", Get<Label>(form, "_audioStatus").Text);
+            Assert.Equal("Som parado", Get<Label>(form, "_audioHeaderStatus").Text);
+            Assert.Equal("◁ ESQ.", Get<Dictionary<SpeakerMode, Button>>(form, "_audioButtons")[SpeakerMode.Left].Text);
+
+            Click(card, "REPROVAR");
+            Assert.Equal(DiagnosticState.Rejected, State(form, "speakers"));
+            Click(card, "APROVAR");
+            Assert.Equal(DiagnosticState.Approved, State(form, "speakers"));
+        });
+    }
+
+    private static UsbDevice Stick(string serial, int port) =>
+        new($@"USB\VID_0781&PID_5567\{serial}", "Pendrive", $"PCIROOT(0)#PCI(1400)#USBROOT(0)#USB({port})");
+
+    [Fact]
+    public void Usb_ShowsInsertionsAndRepeatedPortsAndRecordsTheVerdict()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var monitor = Get<UsbMonitor>(form, "_usbMonitor");
+            var rows = Get<List<Panel>>(form, "_usbPlaceholders");
+            monitor.Apply([]);
+            monitor.Apply([Stick("A", 2)]);
+            monitor.Apply([]);
+            monitor.Apply([Stick("B", 3)]);
+            monitor.Apply([]);
+            monitor.Apply([Stick("A", 2)]);
+
+            Assert.Equal(["⇄  USB 1 · caminho 2 REPETIDA", "⇄  USB 2 · caminho 3 TESTADA  ✓", "⇄  USB · aguardando conexão AGUARDANDO"],
+                rows.Take(3).Select(row => $"{row.Controls["UsbName"].Text} {row.Controls["UsbState"].Text}"));
+            Assert.Equal("3 conexão(ões) registrada(s) · Pendrive", Get<Label>(form, "_usbStatus").Text);
+
+            Click(form, "REPROVAR USB");
+            Assert.Equal(DiagnosticState.Rejected, State(form, "usb"));
+            Click(form, "APROVAR USB");
+            Assert.Equal(DiagnosticState.Approved, State(form, "usb"));
+        });
+    }
+
+    [Fact]
+    public void DesktopCards_RecordPowerButtonAndVideoOutputs()
+    {
+        Run(() => new QuickTestForm(true, forcedEquipmentType: "Desktop"), form =>
+        {
+            Assert.NotNull(Find<Label>(Card(form, "BOTÃO POWER"), "Desktop detectado"));
+            Click(Card(form, "BOTÃO POWER"), "APROVAR");
+            var hdmi = Find<Label>(Card(form, "SAÍDAS DE VÍDEO"), "HDMI").Parent!;
+            Click(hdmi, "REPROVAR");
+
+            Assert.Equal("usb Pending, power_button Approved, hdmi Rejected, displayport Pending, vga Pending",
+                string.Join(", ", Results(form).Values.Take(5).Select(result => $"{result.Id} {result.State}")));
+        });
+    }
+
+    [Fact]
+    public void Settings_AppliesThemeScaleAndFullScreen()
+    {
+        try
+        {
+            Run(() => new QuickTestForm(true), form =>
+            {
+                Answer<SettingsForm>(dialog =>
+                {
+                    Get<ComboBox>(dialog, "_colorTheme").SelectedIndex = 1;
+                    Get<ComboBox>(dialog, "_interfaceScale").SelectedIndex = 6;
+                    Get<CheckBox>(dialog, "_fullScreen").Checked = true;
+                    Click(dialog, "SALVAR");
+                });
+                Click(All(form).Single(control => control.AccessibleName == "Configurações"));
+
+                Assert.Equal(("Light", 125, true), (Theme.Mode, Get<QuickTestSettings>(form, "_settings").InterfaceScalePercent, Get<bool>(form, "_fullScreen")));
+                Assert.Equal(Theme.Background, form.BackColor);
+                Assert.Equal(Screen.FromControl(form).Bounds, form.Bounds);
+                Assert.True(form.TopMost);
+                // The texts follow the window's size times the chosen 125 %, from 52 % to 150 %.
+                var scale = (float)Call(form, "GetInterfaceScale")!;
+                Assert.Equal(Math.Min(1.5f, Math.Max(.52f, Math.Min(form.ClientSize.Width / 1366f, form.ClientSize.Height / 768f) * 1.25f)), scale, 3);
+                Assert.Equal(Math.Max(4.6f, 9.2f * scale), Get<Label>(form, "_footerStatus").Font.Size, 1);
+            });
+        }
+        finally { Theme.SetMode("Dark"); }
+    }
+
+    [Fact]
+    public void Window_LeavesFullScreenDragsAndCloses()
+    {
+        // Started as Program starts it with the full-screen setting on.
+        Run(() => new QuickTestForm(true, startFullScreen: true), form =>
+        {
+            Application.DoEvents();
+            var screen = Screen.FromControl(form);
+            Assert.Equal((true, true, screen.Bounds), (Get<bool>(form, "_fullScreen"), form.TopMost, form.Bounds));
+
+            // Xvfb has no window manager, so Mono drops the maximise request and the window stays
+            // Normal: ▢ leaves full screen and the restore branch sizes and centres it.
+            Click(form, "▢");
+            var area = screen.WorkingArea;
+            var restored = new Size(Math.Max(800, Math.Min(1366, area.Width - 40)), Math.Max(450, Math.Min(768, area.Height - 40)));
+            Assert.Equal((false, false, FormWindowState.Normal), (Get<bool>(form, "_fullScreen"), form.TopMost, form.WindowState));
+            Assert.Equal(new Rectangle(area.X + (area.Width - restored.Width) / 2, area.Y + (area.Height - restored.Height) / 2, restored.Width, restored.Height), form.Bounds);
+
+            // Dragging hands the window to user32 (ReleaseCapture, SendMessage).
+            var header = Get<TableLayoutPanel>(form, "_rootLayout").GetControlFromPosition(0, 0)!;
+            Call(header, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+
+            Click(form, "×");
+            Assert.True(form.IsDisposed);
+        });
+    }
+
+    [Fact]
+    public void ResetAllTests_StartsEveryTestOver()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            Click(form, "APROVAR TECLADO");
+            Click(form, "REPROVAR USB");
+            Call(form, "KeyboardPressed", new KeyboardStroke(0x1E, 0x41));
+            Call(form, "KeyboardReleased", new KeyboardStroke(0x1E, 0x41));
+            var monitor = Get<UsbMonitor>(form, "_usbMonitor");
+            monitor.Apply([]);
+            monitor.Apply([Stick("A", 2)]);
+
+            Click(form, "↻  REINICIAR TESTES");
+
+            // The network is read again at once: a connected cable approves Ethernet right away.
+            Assert.All(Results(form).Values.Where(result => result.Id != "ethernet"), result => Assert.Equal(DiagnosticState.Pending, result.State));
+            Assert.StartsWith("12 testes · ", Get<Label>(form, "_footerStatus").Text);
+            Assert.Contains(" · 0 reprovados · ", Get<Label>(form, "_footerStatus").Text);
+            Assert.StartsWith("0 / 73 esperadas", Get<Label>(form, "_keyboardStatus").Text);
+            Assert.Equal("AGUARDANDO", Get<List<Panel>>(form, "_usbPlaceholders")[0].Controls["UsbState"].Text);
+            Assert.Equal("Mapa zerado · remova e conecte o pendrive em cada porta", Get<Label>(form, "_usbStatus").Text);
+            // The port seen before the reset counts as new again.
+            monitor.Apply([]);
+            monitor.Apply([Stick("A", 2)]);
+            Assert.Equal("TESTADA  ✓", Get<List<Panel>>(form, "_usbPlaceholders")[0].Controls["UsbState"].Text);
+        });
+    }
+
+    /// <summary>
+    /// Results not named are approved; the named ones get the given state.
+    /// </summary>
+    [Theory]
+    [InlineData("", "Aprovado")]
+    [InlineData("hdmi=Rejected vga=Pending", "Reprovado")]
+    [InlineData("vga=Pending", "INCOMPLETO")]
+    [InlineData("vga=Warning", "INCOMPLETO")]
+    public void Finish_ConfirmsTheHardwareAndSavesAndQueuesTheVerdict(string states, string verdict)
+    {
+        var reports = Path.Combine(PortablePaths.ExecutableDirectory, "Reports");
+        var outbox = Path.Combine(QuickTestSettingsStore.DataDirectory, "Outbox");
+        var before = Files(reports).Concat(Files(outbox)).ToList();
+        var named = states.Split([' '], StringSplitOptions.RemoveEmptyEntries).Select(pair => pair.Split('='))
+            .ToDictionary(pair => pair[0], pair => (DiagnosticState)Enum.Parse(typeof(DiagnosticState), pair[1]));
+        try
+        {
+            Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
+            {
+                // The hardware as ReadHardware would have read it, so the finish needn't probe.
+                Set(form, "_hardware", new HardwareSummary("Intel Core i5-10500", 8UL << 30, [], [],
+                    new EquipmentIdentity("Dell Inc.", "OptiPlex 7090", "", "Desktop")));
+                foreach (var id in Results(form).Keys.ToList())
+                {
+                    var state = named.TryGetValue(id, out var given) ? given : DiagnosticState.Approved;
+                    if (state is DiagnosticState.Approved or DiagnosticState.Rejected) Call(form, "SetPhysicalResult", id, state == DiagnosticState.Approved, "Confirmado pelo técnico");
+                    else Results(form)[id] = Results(form)[id] with { State = state };
+                }
+                Answer<CompletionForm>(dialog =>
+                {
+                    Get<TextBox>(dialog, "_manufacturer").Text = " Dell ";
+                    Get<TextBox>(dialog, "_model").Text = "OptiPlex 7090";
+                    Click(dialog, "SALVAR E DESLIGAR");
+                });
+                CloseMessageBox();
+                Click(form, "FINALIZAR");
+            }, closesItself: true);
+
+            var report = JsonDocument.Parse(File.ReadAllText(Files(reports).Except(before).Single())).RootElement;
+            Assert.Equal(verdict, report.GetProperty("OverallResult").GetString());
+            Assert.Equal(("Dell", "OptiPlex 7090", "Desktop"),
+                (report.GetProperty("Manufacturer").GetString(), report.GetProperty("Model").GetString(), report.GetProperty("EquipmentType").GetString()));
+            Assert.Equal(6, report.GetProperty("Results").GetArrayLength());
+            var queued = JsonDocument.Parse(File.ReadAllText(Files(outbox).Except(before).Single())).RootElement;
+            Assert.Equal(report.GetProperty("SessionId").GetString(), queued.GetProperty("diagnostic").GetProperty("sessionId").GetString());
+        }
+        finally
+        {
+            foreach (var file in Files(reports).Concat(Files(outbox)).Except(before)) File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void Webcam_ApprovesOnceARealImageArrivesNotABlackFrame()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            // Frames as CameraService hands them on, its OpenCV reading the mean gray level.
+            var frameReady = Get<Action<Bitmap, CameraMetrics>>(Get<CameraService>(form, "_cameraService"), "FrameReady");
+            frameReady(new Bitmap(16, 9), new CameraMetrics(1, 20, 0.4, 0, 1));
+            Assert.Equal(DiagnosticState.Pending, State(form, "webcam"));
+
+            frameReady(new Bitmap(16, 9), new CameraMetrics(2, 20, 118, 0, 1));
+            Assert.Equal(DiagnosticState.Approved, State(form, "webcam"));
+            Assert.StartsWith("Câmera integrada · OpenCV 118", Get<Label>(form, "_cameraStatus").Text);
+            Assert.Equal(2, Get<int>(form, "_cameraFrames"));
+        });
+    }
+
+    private static IEnumerable<string> Files(string folder) => Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
+}

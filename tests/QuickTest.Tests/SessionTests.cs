@@ -1,0 +1,115 @@
+/*
+ * The portal's jobs as the window joins them, against the portal stand-in: the login screen, the
+ * technician in the header, the sync of the outbox when the window is shown, and the embedded
+ * print agent; then the faults on the login screen. Data/ lies beside the test host; every test
+ * puts back the settings it found.
+ */
+using static Lorvimex.QuickTest.Tests.FormHarness;
+
+namespace Lorvimex.QuickTest.Tests;
+
+[Collection("Portal")]
+public sealed class SessionTests : IDisposable
+{
+    private readonly PortalFixture _portal;
+    private readonly (string? File, string? RunValue) _saved = SettingsSnapshot.Take();
+
+    public SessionTests(PortalFixture portal) => _portal = portal;
+
+    public void Dispose() => SettingsSnapshot.Restore(_saved);
+
+    private QuickTestSettings Portable() => new(false, false, _portal.BaseUrl);
+
+    [Fact]
+    public void Login_SavesTheSessionAndTheWindowShowsTheTechnician()
+    {
+        QuickTestSettingsStore.Save(Portable());
+        Run(() => new LoginForm(QuickTestSettingsStore.Load()), form =>
+        {
+            Get<TextBox>(form, "_username").Text = PortalFixture.Username;
+            Get<TextBox>(form, "_password").Text = PortalFixture.Password;
+            Click(form, "ENTRAR");
+        }, closesItself: true);
+
+        var settings = QuickTestSettingsStore.Load();
+        Assert.True(settings.HasPersistentSession);
+        Assert.Equal((PortalFixture.UserId, PortalFixture.FullName), (settings.TechnicianUserId, settings.TechnicianFullName));
+        Run(() => new QuickTestForm(true), form => Assert.Equal("TÉCNICO DE PRÉVIA", Get<Label>(form, "_accountLabel").Text));
+        Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form => Assert.Equal("ANA TÉCNICA", Get<Label>(form, "_accountLabel").Text));
+        QuickTestSettingsStore.Logout();
+        Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form => Assert.Equal("PORTÁTIL · SEM LOGIN", Get<Label>(form, "_accountLabel").Text));
+    }
+
+    [Theory]
+    [InlineData("", PortalFixture.Password, "Informe usuário e senha.")]
+    [InlineData(PortalFixture.Username, "", "Informe usuário e senha.")]
+    [InlineData(PortalFixture.Username, "errada", "Usuário ou senha inválidos.")]
+    [InlineData("", null, "Informe o usuário ou e-mail acima.")]
+    [InlineData(PortalFixture.Username, null, "Solicitação registrada. O administrador do portal vai redefinir sua senha.")]
+    public void LoginScreen_ShowsWhatItRefusesAndThePortalsAnswers(string username, string? password, string expected)
+    {
+        QuickTestSettingsStore.Save(Portable());
+        Run(() => new LoginForm(QuickTestSettingsStore.Load()), form =>
+        {
+            var status = Get<Label>(form, "_status");
+            var before = status.Text;
+            Get<TextBox>(form, "_username").Text = username;
+            Get<TextBox>(form, "_password").Text = password ?? "";
+            // A null password asks for the reset instead of signing in.
+            if (password is null) Call(Get<LinkLabel>(form, "_forgot"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null));
+            else Click(form, "ENTRAR");
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); (status.Text == before || status.Text.EndsWith("...")) && DateTime.UtcNow < deadline;)
+                Application.DoEvents();
+
+            Assert.Equal(expected, status.Text);
+            Assert.NotEqual(DialogResult.OK, form.DialogResult);
+        });
+        Assert.False(QuickTestSettingsStore.Load().HasPersistentSession);
+    }
+
+    [Fact]
+    public async Task Window_SendsTheOutboxAndItsPrintAgentReportsTheClaimedJob()
+    {
+        using var sync = new PortalSyncService();
+        var login = await sync.LoginAsync(Portable(), PortalFixture.Username, PortalFixture.Password);
+        var settings = Portable() with
+        {
+            PortalSessionToken = login.SessionToken!, TechnicianUserId = login.User!.Id, TechnicianUsername = login.User.Username,
+            AssetPrinterName = "tcp://127.0.0.1:9", DefectPrinterName = "tcp://127.0.0.1:9"
+        };
+        QuickTestSettingsStore.Save(settings);
+        var sessionId = Guid.NewGuid();
+        await sync.QueueFirstAsync(new PortableDiagnostic(sessionId, "SN-JANELA", "SN-JANELA", "Dell", "OptiPlex 7090", "Desktop", "Intel", "8 GB", "SSD",
+            login.User.Id, login.User.FullName, DateTime.Now.AddMinutes(-5), DateTime.Now, "Aprovado", [], false));
+        _portal.WriteJobs(PortalFixture.Job(70, "defect", "LVX-JANELA"));
+
+        Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
+        {
+            // The window stays open until the sync has answered and the agent has reported the job.
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !(Get<Label>(form, "_connectionIndicator").ForeColor == Theme.Green && Reported(_portal.ReadState())) && DateTime.UtcNow < deadline;)
+                Application.DoEvents();
+            Assert.Equal(Theme.Green, Get<Label>(form, "_connectionIndicator").ForeColor);
+            Assert.DoesNotContain("aguardando sincronização", Get<Label>(form, "_footerStatus").Text);
+        });
+
+        Assert.Equal(0, sync.PendingCount);
+        var state = _portal.ReadState();
+        Assert.True(Reported(state), _portal.Log);
+        Assert.Contains(state.GetProperty("diagnostics").EnumerateArray(), d => d.GetProperty("diagnostic").GetProperty("sessionId").GetString() == sessionId.ToString());
+        // Under Mono the print step fails at WPF's Application; the outcome still reaches the portal.
+        Assert.Equal("failed", state.GetProperty("jobs").GetProperty("70").GetProperty("status").GetString());
+        Assert.Contains("PresentationFramework", state.GetProperty("jobs").GetProperty("70").GetProperty("error").GetString());
+    }
+
+    private static bool Reported(System.Text.Json.JsonElement state) =>
+        state.GetProperty("jobs").TryGetProperty("70", out var job) && job.GetProperty("status").GetString() != "claimed";
+
+    [Fact]
+    public void EmbeddedPrintAgent_DisposedTwice_AsApplicationExitDoes()
+    {
+        var host = new EmbeddedPrintAgentHost();
+        host.Start();
+        host.Dispose();
+        host.Dispose();
+    }
+}
