@@ -112,6 +112,16 @@ namespace Lorvimex.QuickTest.Tests
         /// </summary>
         public static void CloseMessageBox() => Answer<Form>(box => box.Close(), box => box.GetType().Name == "MessageBoxForm");
 
+        /// <summary>
+        /// Lets the window thread run, so that the window's awaits resume, until the condition holds
+        /// or 30 s pass; the caller asserts what it waited for.
+        /// </summary>
+        public static void Until(Func<bool> condition)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !condition() && DateTime.UtcNow < deadline;)
+                Application.DoEvents();
+        }
+
         public static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 

@@ -419,6 +419,40 @@ public sealed class QuickTestJobTests
     }
 
     [Fact]
+    public void Network_ListsTheRadiosWifiConnectsToOneAndApprovesTheCable()
+    {
+        // The netsh stand-in's networks, as test.sh puts it first on PATH; the cable is the run's
+        // own network namespace.
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "netsh-" + Guid.NewGuid().ToString("N"))).FullName;
+        var saved = (Environment.GetEnvironmentVariable("NETSH_STUB_NETWORKS"), Environment.GetEnvironmentVariable("NETSH_STUB_STATE"));
+        File.WriteAllText(Path.Combine(folder, "networks.txt"), "OFICINA;81;WPA2-Personal;segredo1\nVISITANTES;40;Open\n");
+        Environment.SetEnvironmentVariable("NETSH_STUB_NETWORKS", Path.Combine(folder, "networks.txt"));
+        Environment.SetEnvironmentVariable("NETSH_STUB_STATE", Path.Combine(folder, "state.json"));
+        try
+        {
+            Run(() => new QuickTestForm(false, forcedEquipmentType: "Notebook"), form =>
+            {
+                var rows = Get<FlowLayoutPanel>(form, "_networkCards");
+                string Rows() => string.Join("|", rows.Controls.Cast<Control>().Select(row => row.Text));
+                Until(() => Rows().Contains("OFICINA") && State(form, "ethernet") == DiagnosticState.Approved);
+                Assert.Equal("○  OFICINA     🔒     81%|○  VISITANTES     ABERTA     40%", Rows());
+                Assert.Equal(DiagnosticState.Approved, State(form, "ethernet"));
+
+                Answer<WifiConnectForm>(dialog => { Get<TextBox>(dialog, "_password").Text = "segredo1"; Click(dialog, "CONECTAR"); });
+                Click(rows.Controls[0]);
+                Until(() => Rows().StartsWith("●"));
+                Assert.StartsWith("●  OFICINA", Rows());
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NETSH_STUB_NETWORKS", saved.Item1);
+            Environment.SetEnvironmentVariable("NETSH_STUB_STATE", saved.Item2);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public void Webcam_ApprovesOnceARealImageArrivesNotABlackFrame()
     {
         Run(() => new QuickTestForm(true), form =>

@@ -88,7 +88,7 @@ public class ServicesTests
         using var form = new WifiConnectForm(new WifiNetwork("LORVIMEX-LAB", 92, true), preview: false);
         await form.ConnectAsync();
 
-        var status = (Label)form.Controls.Find("Status", true).Single();
+        var status = FormHarness.Get<Label>(form, "_status");
         Assert.Equal("Informe a senha de LORVIMEX-LAB.", status.Text);
         Assert.Equal(Theme.Yellow, status.ForeColor);
         Assert.Equal(DialogResult.None, form.DialogResult);

@@ -58,8 +58,7 @@ public sealed class SessionTests : IDisposable
             // A null password asks for the reset instead of signing in.
             if (password is null) Call(Get<LinkLabel>(form, "_forgot"), "OnLinkClicked", new LinkLabelLinkClickedEventArgs(null));
             else Click(form, "ENTRAR");
-            for (var deadline = DateTime.UtcNow.AddSeconds(20); (status.Text == before || status.Text.EndsWith("...")) && DateTime.UtcNow < deadline;)
-                Application.DoEvents();
+            Until(() => status.Text != before && !status.Text.EndsWith("..."));
 
             Assert.Equal(expected, status.Text);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
@@ -86,8 +85,7 @@ public sealed class SessionTests : IDisposable
         Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
         {
             // The window stays open until the sync has answered and the agent has reported the job.
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); !(Get<Label>(form, "_connectionIndicator").ForeColor == Theme.Green && Reported(_portal.ReadState())) && DateTime.UtcNow < deadline;)
-                Application.DoEvents();
+            Until(() => Get<Label>(form, "_connectionIndicator").ForeColor == Theme.Green && Reported(_portal.ReadState()));
             Assert.Equal(Theme.Green, Get<Label>(form, "_connectionIndicator").ForeColor);
             Assert.DoesNotContain("aguardando sincronização", Get<Label>(form, "_footerStatus").Text);
         });

@@ -19,7 +19,7 @@ internal sealed class WifiConnectForm : Form
 
     private readonly ListBox _networks = new();
     private readonly TextBox _password = new();
-    private readonly Label _status = new() { Name = "Status" };
+    private readonly Label _status = new();
     private readonly Button _connect;
     private readonly WifiNetwork? _preferred;
     private readonly bool _preview;
