@@ -87,4 +87,20 @@ public class PrinterEngineTests
 
         Assert.Contains(message, error.Message);
     }
+
+    [Fact]
+    public void AgentLog_SwapsToThePreviousLogPastTwoMebibytes()
+    {
+        var (log, previous) = (Path.Combine(AgentLog.FolderPath, "agent.log"), Path.Combine(AgentLog.FolderPath, "agent.previous.log"));
+        Directory.CreateDirectory(AgentLog.FolderPath);
+        File.WriteAllText(previous, "mais antigo");
+        File.WriteAllText(log, new string('x', 2 * 1024 * 1024 + 1));
+
+        AgentLog.Write("Falha ao imprimir.", new InvalidOperationException("sem papel"));
+
+        Assert.Equal(2 * 1024 * 1024 + 1, new FileInfo(previous).Length);
+        var text = File.ReadAllText(log);
+        Assert.Matches(@"^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\] Falha ao imprimir\.", text);
+        Assert.Contains("System.InvalidOperationException: sem papel", text);
+    }
 }

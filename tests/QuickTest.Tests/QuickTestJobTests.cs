@@ -419,6 +419,43 @@ public sealed class QuickTestJobTests
     }
 
     [Fact]
+    public void Telemetry_ShowsTheCpuSensorsAndApprovesTheCooler()
+    {
+        // Linux's hwmon chips as the sensor stand-in reads them: the hottest reading is not the
+        // CPU's, and the fastest fan is not the CPU's.
+        var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hwmon-" + Guid.NewGuid().ToString("N"))).FullName;
+        foreach (var (chip, files) in new[]
+                 {
+                     ("acpitz", "temp1_input=61000"),
+                     ("coretemp", "temp1_input=48000 temp1_label=Package@id@0 temp2_input=52000 temp2_label=Core@0"),
+                     ("nct6775", "fan1_input=2400 fan1_label=Chassis@Fan fan2_input=1450 fan2_label=CPU@Fan fan3_input=0")
+                 })
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(root, "hwmon-" + chip)).FullName;
+            File.WriteAllText(Path.Combine(folder, "name"), chip + "\n");
+            foreach (var pair in files.Split(' ').Select(file => file.Split('=')))
+                File.WriteAllText(Path.Combine(folder, pair[0]), pair[1].Replace('@', ' ') + "\n");
+        }
+        var saved = LibreHardwareMonitor.Hardware.Computer.Root;
+        LibreHardwareMonitor.Hardware.Computer.Root = root;
+        try
+        {
+            Run(() => new QuickTestForm(false, forcedEquipmentType: "Notebook"), form =>
+            {
+                Until(() => State(form, "cooler") == DiagnosticState.Approved);
+                Assert.Equal(DiagnosticState.Approved, State(form, "cooler"));
+                Assert.Equal("TEMPERATURA CPU: 48 °C", Get<Label>(form, "_cpuTemperatureValue").Text);
+                Assert.Equal($"{1450:N0} RPM", Get<Label>(form, "_fanRpmValue").Text);
+            });
+        }
+        finally
+        {
+            LibreHardwareMonitor.Hardware.Computer.Root = saved;
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
     public void Network_ListsTheRadiosWifiConnectsToOneAndApprovesTheCable()
     {
         // The netsh stand-in's networks, as test.sh puts it first on PATH; the cable is the run's
