@@ -33,18 +33,23 @@ public sealed class QuickTestJobTests
     }
 
     [Fact]
-    public void SelfTest_StopsAtTheUsbEnumerationUnderMono()
+    public void SelfTest_PassesAndWritesTheJson()
     {
         var result = Path.Combine(Path.GetDirectoryName(Program)!, "self-test-result.json");
         File.Delete(result);
+        // The USB enumeration and the identity go through the WMI stand-in, here over a made tree.
+        using var sysfs = new Sysfs();
+        sysfs.Add("bus/usb/devices/1-2", "idVendor=0781 idProduct=5567 serial=A product=Pendrive");
+        sysfs.Add("class/dmi/id", "sys_vendor=Dell product_name=Latitude@5420 chassis_type=10");
         try
         {
             using var process = RunProgram("--self-test");
 
-            // The keyboard map, pointer decoding and speaker signal pass; WMI then throws.
-            Assert.Equal(1, process.ExitCode);
-            Assert.Contains("System.NotImplementedException", File.ReadAllText(result));
-            Assert.Contains("UsbMonitor.Enumerate", File.ReadAllText(result));
+            Assert.True(process.ExitCode == 0, File.ReadAllText(result));
+            var json = JsonDocument.Parse(File.ReadAllText(result)).RootElement;
+            var hardware = HardwareProbe.Read();
+            Assert.Equal($"True ok {hardware.Processor} {KeyboardLayout.Rows.Sum(row => row.Count)} {hardware.Slots.Count} {hardware.Disks.Count}",
+                string.Join(" ", new[] { "ok", "usbEnumeration", "processor", "keys", "memorySlots", "internalDisks" }.Select(name => json.GetProperty(name))));
         }
         finally { File.Delete(result); }
     }
@@ -241,23 +246,68 @@ public sealed class QuickTestJobTests
     private static UsbDevice Stick(string serial, int port) =>
         new($@"USB\VID_0781&PID_5567\{serial}", "Pendrive", $"PCIROOT(0)#PCI(1400)#USBROOT(0)#USB({port})");
 
+    /// <summary>
+    /// A made sysfs tree for the WMI stand-in (stubs/System.Management), named by WMI_STUB_SYSFS for
+    /// this process and the programs it starts; Dispose puts the variable back and deletes the tree.
+    /// </summary>
+    private sealed class Sysfs : IDisposable
+    {
+        private readonly string? _saved = Environment.GetEnvironmentVariable("WMI_STUB_SYSFS");
+        private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sysfs-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public Sysfs() => Environment.SetEnvironmentVariable("WMI_STUB_SYSFS", _root);
+
+        /// <summary>
+        /// Puts the folder in place at once, with its files given as name=text ('@' for a space), so
+        /// the stand-in never reads it half written.
+        /// </summary>
+        public void Add(string folder, string files)
+        {
+            var made = Directory.CreateDirectory(Path.Combine(_root, Guid.NewGuid().ToString("N"))).FullName;
+            foreach (var pair in files.Split(' ').Select(file => file.Split('=')))
+                File.WriteAllText(Path.Combine(made, pair[0]), pair[1].Replace('@', ' ') + "\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, folder))!);
+            Directory.Move(made, Path.Combine(_root, folder));
+        }
+
+        public void Remove(string folder) => Directory.Delete(Path.Combine(_root, folder), true);
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("WMI_STUB_SYSFS", _saved);
+            Directory.Delete(_root, true);
+        }
+    }
+
     [Fact]
     public void Usb_ShowsInsertionsAndRepeatedPortsAndRecordsTheVerdict()
     {
+        // Linux's USB devices as the WMI stand-in reads them: the root hub, a keyboard and its
+        // interface present at the start, then a pendrive put in port 2, another in port 3, and the
+        // first in port 2 again.
+        using var sysfs = new Sysfs();
+        sysfs.Add("bus/usb/devices/usb1", "idVendor=1d6b idProduct=0002 product=xHCI@Host@Controller");
+        sysfs.Add("bus/usb/devices/1-1", "idVendor=046d idProduct=c31c product=Teclado@USB");
+        sysfs.Add("bus/usb/devices/1-1:1.0", "bInterfaceClass=03");
+        const string Pendrive = "idVendor=0781 idProduct=5567 product=Pendrive serial=";
         Run(() => new QuickTestForm(true), form =>
         {
-            var monitor = Get<UsbMonitor>(form, "_usbMonitor");
             var rows = Get<List<Panel>>(form, "_usbPlaceholders");
-            monitor.Apply([]);
-            monitor.Apply([Stick("A", 2)]);
-            monitor.Apply([]);
-            monitor.Apply([Stick("B", 3)]);
-            monitor.Apply([]);
-            monitor.Apply([Stick("A", 2)]);
+            var status = Get<Label>(form, "_usbStatus");
+            Until(() => status.Text.StartsWith("1 dispositivo"));
+            Assert.Equal("1 dispositivo(s) USB já presente(s) · agora conecte o pendrive", status.Text);
+            sysfs.Add("bus/usb/devices/1-2", Pendrive + "A");
+            Until(() => status.Text.StartsWith("1 conexão"));
+            sysfs.Remove("bus/usb/devices/1-2");
+            sysfs.Add("bus/usb/devices/1-3", Pendrive + "B");
+            Until(() => status.Text.StartsWith("2 conexão"));
+            sysfs.Remove("bus/usb/devices/1-3");
+            sysfs.Add("bus/usb/devices/1-2", Pendrive + "A");
+            Until(() => status.Text.StartsWith("3 conexão"));
 
             Assert.Equal(["⇄  USB 1 · caminho 2 REPETIDA", "⇄  USB 2 · caminho 3 TESTADA  ✓", "⇄  USB · aguardando conexão AGUARDANDO"],
                 rows.Take(3).Select(row => $"{row.Controls["UsbName"].Text} {row.Controls["UsbState"].Text}"));
-            Assert.Equal("3 conexão(ões) registrada(s) · Pendrive", Get<Label>(form, "_usbStatus").Text);
+            Assert.Equal("3 conexão(ões) registrada(s) · Pendrive", status.Text);
 
             Click(form, "REPROVAR USB");
             Assert.Equal(DiagnosticState.Rejected, State(form, "usb"));
@@ -453,6 +503,26 @@ public sealed class QuickTestJobTests
             LibreHardwareMonitor.Hardware.Computer.Root = saved;
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public void Telemetry_ShowsTheBatteryAndApprovesIt()
+    {
+        // A charging battery beside its charger, as Linux's power_supply class shows them to the
+        // WMI stand-in.
+        using var sysfs = new Sysfs();
+        sysfs.Add("class/power_supply/AC", "type=Mains online=1");
+        sysfs.Add("class/power_supply/BAT0", "type=Battery status=Charging capacity=76 energy_full_design=50000000 " +
+            "energy_full=42000000 energy_now=31920000 power_now=12500000 voltage_now=12300000 cycle_count=318");
+        Run(() => new QuickTestForm(true), form =>
+        {
+            Until(() => State(form, "battery") == DiagnosticState.Approved);
+            Assert.Equal(DiagnosticState.Approved, State(form, "battery"));
+            Assert.Equal("76% CARGA\nCARREGANDO", Get<Label>(form, "_batteryChargeValue").Text);
+            Assert.Equal("SAÚDE\n84%", Get<Label>(form, "_batteryHealthValue").Text);
+            Assert.Equal($"Atual {31.9:0.0} Wh · completa {42:0.0} Wh · projeto {50:0.0} Wh\nTaxa {12.5:+0.0} W · {12.3:0.0} V · ciclos 318",
+                Get<Label>(form, "_batteryDetailValue").Text);
+        });
     }
 
     [Fact]

@@ -3,16 +3,6 @@ namespace Lorvimex.QuickTest.Tests;
 public class ServicesTests
 {
     [Fact]
-    public void UsbMonitor_StartsWithoutWmi()
-    {
-        // Under Mono System.Management throws NotImplementedException: Enumerate lets it through
-        // (the self-test reports it), Start keeps it out of the window's OnShown.
-        Assert.ThrowsAny<Exception>(() => UsbMonitor.Enumerate());
-        using var monitor = new UsbMonitor();
-        monitor.Start();
-    }
-
-    [Fact]
     public void UsbMonitor_NumbersInsertionsAndRepeatedLocationsSinceReset()
     {
         var hub = new UsbDevice(@"USB\VID_05E3&PID_0610\5&1", "Hub USB genérico", @"PCIROOT(0)#PCI(1400)#USBROOT(0)#USB(1)");
