@@ -1,12 +1,19 @@
 /*
  * Stand-in for Windows' kernel32.dll on Linux (libkernel32.so), with only the entry points
  * that HardwareProbe imports. Memory comes from sysinfo(2) and the SMBIOS table from
- * /sys/firmware/dmi/tables; there is no raw disk access, so disk handles never open.
+ * /sys/firmware/dmi/tables. The disks are the block devices of /sys/block that have a device
+ * link (loop, zram and the like have none), in name order, as \\.\PhysicalDrive0, 1, ...; a disk
+ * handle answers the storage descriptor and length queries from sysfs, with no raw disk access.
  * Mono reaches it through the kernel32.dll dllmap in LORVIMEX-QuickTest.exe.config.
  */
+#include <dirent.h>
+#include <limits.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <strings.h>
+#include <sys/stat.h>
 #include <sys/sysinfo.h>
 
 typedef struct {
@@ -64,15 +71,110 @@ uint32_t GetSystemFirmwareTable(uint32_t provider, uint32_t id, unsigned char *b
     return needed;
 }
 
+/* A disk handle is the address of one of these zeroed blocks, one per disk: Mono's SafeFileHandle,
+ * releasing it, reads a handle of its own there, finds it unused (type and count zero) and leaves
+ * it alone. */
+#define MAX_DISKS 64
+static uint64_t disk_handles[MAX_DISKS][8];
+
+static int by_name(const struct dirent **a, const struct dirent **b)
+{
+    return strcmp((*a)->d_name, (*b)->d_name);
+}
+
+/* The sysfs folder of disk number; 0 past the last disk. */
+static int disk_path(int number, char *path, size_t size)
+{
+    struct dirent **entries;
+    struct stat info;
+    char link[PATH_MAX];
+    int count = scandir("/sys/block", &entries, NULL, by_name), found = 0;
+    for (int i = 0; i < count; i++) {
+        snprintf(link, sizeof link, "/sys/block/%s/device", entries[i]->d_name);
+        if (entries[i]->d_name[0] != '.' && lstat(link, &info) == 0 && number-- == 0) {
+            snprintf(path, size, "/sys/block/%s", entries[i]->d_name);
+            found = 1;
+        }
+        free(entries[i]);
+    }
+    if (count >= 0) free(entries);
+    return found;
+}
+
+/* One line of a sysfs file of the disk, without its trailing blanks; "" when absent. */
+static void disk_text(const char *disk, const char *name, char *text, size_t size)
+{
+    char path[PATH_MAX];
+    snprintf(path, sizeof path, "%s/%s", disk, name);
+    size_t length = read_file(path, (unsigned char *)text, size - 1);
+    while (length > 0 && (text[length - 1] == '\n' || text[length - 1] == ' ')) length--;
+    text[length] = 0;
+}
+
 intptr_t CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security,
                      uint32_t creation, uint32_t flags, intptr_t template_file)
 {
-    return -1; /* INVALID_HANDLE_VALUE */
+    static const char prefix[] = "\\\\.\\PhysicalDrive";
+    char text[64], path[PATH_MAX], *end;
+    size_t i = 0;
+    for (; name[i] && i < sizeof text - 1; i++) {
+        if (name[i] >= 0x80) return -1; /* INVALID_HANDLE_VALUE */
+        text[i] = (char)name[i];
+    }
+    text[i] = 0;
+    const char *digits = text + sizeof prefix - 1;
+    if (strncasecmp(text, prefix, sizeof prefix - 1) != 0 || *digits < '0' || *digits > '9') return -1;
+    long number = strtol(digits, &end, 10);
+    if (*end || number >= MAX_DISKS || !disk_path((int)number, path, sizeof path)) return -1;
+    return (intptr_t)disk_handles[number];
 }
 
+/* IOCTL_STORAGE_QUERY_PROPERTY for the device descriptor: a STORAGE_DEVICE_DESCRIPTOR (Version,
+ * Size, DeviceType, DeviceTypeModifier, RemovableMedia, CommandQueueing, the offsets of vendor,
+ * product, revision and serial, BusType, RawPropertiesLength) with the vendor and product strings
+ * after it. IOCTL_DISK_GET_LENGTH_INFO: the size in bytes. Other codes fail. */
 int DeviceIoControl(intptr_t device, uint32_t code, void *input, int inputSize, void *output,
                     int outputSize, int *bytesReturned, void *overlapped)
 {
+    char disk[PATH_MAX], text[256];
+    uintptr_t offset = (uintptr_t)device - (uintptr_t)disk_handles;
     if (bytesReturned) *bytesReturned = 0;
+    if (offset >= sizeof disk_handles || offset % sizeof disk_handles[0] ||
+        !disk_path((int)(offset / sizeof disk_handles[0]), disk, sizeof disk))
+        return 0;
+    if (code == 0x2D1400) {
+        /* STORAGE_PROPERTY_QUERY: PropertyId 0 (StorageDeviceProperty), QueryType 0 (standard). */
+        if (!input || inputSize < 8 || ((uint32_t *)input)[0] != 0 || ((uint32_t *)input)[1] != 0) return 0;
+        unsigned char descriptor[40 + 2 * sizeof text] = {0};
+        uint32_t size = 40, field;
+        const char *names[] = {"device/vendor", "device/model"};
+        for (int i = 0; i < 2; i++) {
+            disk_text(disk, names[i], text, sizeof text);
+            field = text[0] ? size : 0;
+            memcpy(descriptor + 12 + 4 * i, &field, 4);
+            if (text[0]) size += (uint32_t)strlen(text) + 1, strcpy((char *)descriptor + field, text);
+        }
+        disk_text(disk, "removable", text, sizeof text);
+        descriptor[10] = text[0] == '1';
+        char *target = realpath(disk, NULL);
+        field = !target ? 0 : strstr(target, "/usb") ? 7 : strstr(target, "/ata") ? 11 :
+                strstr(target, "/nvme") ? 17 : strstr(target, "/virtio") ? 14 : 0;
+        free(target);
+        memcpy(descriptor + 28, &field, 4);
+        descriptor[0] = 40;
+        memcpy(descriptor + 4, &size, 4);
+        if (!output || outputSize < (int)size) return 0;
+        memcpy(output, descriptor, size);
+        if (bytesReturned) *bytesReturned = (int)size;
+        return 1;
+    }
+    if (code == 0x7405C) {
+        disk_text(disk, "size", text, sizeof text);
+        if (!output || outputSize < 8 || !text[0]) return 0;
+        int64_t length = strtoll(text, NULL, 10) * 512; /* sysfs counts 512-byte sectors */
+        memcpy(output, &length, 8);
+        if (bytesReturned) *bytesReturned = 8;
+        return 1;
+    }
     return 0;
 }
