@@ -1,7 +1,7 @@
 # Shared setup for quicktest.sh and test.sh (sourced, not run): builds the native stand-ins,
 # makes the run's own network (namespace qt-app, whose veth peer in namespace qt-gw is its
-# gateway, so NetworkMonitor's pings stay there), starts Xvfb when there is no display, and
-# exports what the stand-ins need. Needs root (ip netns).
+# gateway, so NetworkMonitor's pings stay there), starts Xvfb when there is no display, writes
+# the run's registry and exports what the stand-ins need. Needs root (ip netns).
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 RUN_DIR=$ROOT/.test-run
 APP_DIR=$ROOT/src/EquipmentTest/WinPE/bin/Debug/net48
@@ -47,14 +47,27 @@ if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:$(cat "$display_file")
 fi
 
-# The stand-ins: libkernel32.so/libuser32.so on LD_LIBRARY_PATH, netsh first on PATH, and the
-# Wi-Fi networks file (an empty NETSH_STUB_NETWORKS= means a machine without Wi-Fi).
+# The stand-ins: libkernel32.so/libuser32.so on LD_LIBRARY_PATH, netsh, drvload and wpeutil first
+# on PATH, and the Wi-Fi networks file (an empty NETSH_STUB_NETWORKS= means a machine without Wi-Fi).
 export LD_LIBRARY_PATH=$ROOT/stubs/winapi${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
-export PATH=$ROOT/stubs/netsh:$PATH
+export PATH=$ROOT/stubs/netsh:$ROOT/stubs/winpe:$PATH
 if [ -z "${NETSH_STUB_NETWORKS+set}" ]; then
     export NETSH_STUB_NETWORKS=$RUN_DIR/wifi-networks.txt
     [ -f "$NETSH_STUB_NETWORKS" ] ||
         printf 'LORVIMEX-LAB;92;WPA2-Personal;lorvimex123\nVisitantes;64;Open\nOficina-5G;41;WPA2-Personal\n' >"$NETSH_STUB_NETWORKS"
 fi
 export NETSH_STUB_STATE=${NETSH_STUB_STATE:-$RUN_DIR/netsh-state.json}
+
+# The run's own registry (Mono keeps HKLM under MONO_REGISTRY_PATH/LocalMachine, keys as lower-case
+# folders, values in values.xml): the processor name that Windows writes at every boot, from
+# /proc/cpuinfo, and with QUICKTEST_WINPE=1 the MiniNT key that marks Windows PE.
+export MONO_REGISTRY_PATH=$RUN_DIR/registry
+cpu_key=$MONO_REGISTRY_PATH/LocalMachine/hardware/description/system/centralprocessor/0
+mkdir -p "$cpu_key"
+cpu_name=$(sed -n 's/^model name[[:space:]]*: *//p' /proc/cpuinfo | head -n 1 |
+    sed 's/&/\&amp;/g; s/</\&lt;/g; s/>/\&gt;/g')
+printf '<values><value name="ProcessorNameString" type="string">%s</value></values>\n' "$cpu_name" >"$cpu_key/values.xml"
+minint=$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/control/minint
+if [ "${QUICKTEST_WINPE:-}" = 1 ]; then mkdir -p "$minint"; else rm -rf "$minint"; fi
+
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
