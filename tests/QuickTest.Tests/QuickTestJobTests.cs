@@ -507,4 +507,26 @@ public sealed class QuickTestJobTests
     }
 
     private static IEnumerable<string> Files(string folder) => Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
+
+    // The hardware strip, read as the window reads it: the processor from the run's registry
+    // (test.sh writes /proc/cpuinfo's model name there), the disks through the kernel32 stand-in.
+
+    [Fact]
+    public void HardwareStrip_NamesThisMachinesProcessorAndDisk()
+    {
+        var processor = File.ReadLines("/proc/cpuinfo").First(line => line.StartsWith("model name")).Split([':'], 2)[1].Trim();
+        // PhysicalDrive0: the first block device, in name order, that has a device behind it.
+        var disk = Directory.GetDirectories("/sys/block").OrderBy(path => path, StringComparer.Ordinal)
+            .First(path => Directory.Exists(Path.Combine(path, "device")));
+        var size = HardwareProbe.Bytes(ulong.Parse(File.ReadAllText(Path.Combine(disk, "size")).Trim()) * 512);
+        Run(() => new QuickTestForm(true), form =>
+        {
+            string Value(string title) => Card(form, title).Controls.OfType<Label>().Last().Text;
+            Until(() => Value("DISCO") != "Lendo hardware...");
+
+            Assert.Equal(processor, Value("PROCESSADOR"));
+            Assert.StartsWith("Disco 0: ", Value("DISCO"));
+            Assert.Contains($" · {size} · ", Value("DISCO"));
+        });
+    }
 }

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Reflection;
+
 namespace Lorvimex.QuickTest.Tests;
 
 public class ServicesTests
@@ -92,5 +95,58 @@ public class ServicesTests
         Assert.Equal("Informe a senha de LORVIMEX-LAB.", status.Text);
         Assert.Equal(Theme.Yellow, status.ForeColor);
         Assert.Equal(DialogResult.None, form.DialogResult);
+    }
+
+    // The WinPE bootstrap, through the drvload and wpeutil stand-ins that test.sh puts first on PATH.
+
+    private sealed class ProgressLines : List<string>, IProgress<string>
+    {
+        public void Report(string value) => Add(value);
+    }
+
+    [Fact]
+    public async Task WinPeBootstrap_LoadsEachDriverStartsTheNetworkAndRecordsTheFailures()
+    {
+        // IsWinPe is read once from the registry; the Drivers folder lies beside the test host.
+        var isWinPe = typeof(WinPeBootstrap).GetField("<IsWinPe>k__BackingField", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var saved = ((bool)isWinPe.GetValue(null), Environment.GetEnvironmentVariable("PATH"));
+        var drivers = Path.Combine(PortablePaths.ExecutableDirectory, "Drivers");
+        var tools = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "winpe-" + Guid.NewGuid().ToString("N"))).FullName;
+        isWinPe.SetValue(null, true);
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(drivers, "net"));
+            File.WriteAllText(Path.Combine(drivers, "net", "e1000.inf"), "[Version]\r\nSignature=\"$Windows NT$\"\r\nClass=Net\r\n");
+            File.WriteAllText(Path.Combine(drivers, "storage.inf"), "[Manufacturer]\r\n");
+            // A PATH with drvload alone: wpeutil is not found.
+            var stubs = saved.Item2!.Split(':').First(folder => File.Exists(Path.Combine(folder, "wpeutil")));
+            Process.Start("ln", $"-s \"{Path.Combine(stubs, "drvload")}\" \"{tools}\"")!.WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", string.Join(":", saved.Item2.Split(':').Where(folder => folder != stubs).Prepend(tools)));
+            var progress = new ProgressLines();
+            var result = await WinPeBootstrap.InitializeAsync(progress);
+
+            Assert.Equal(["Carregando driver 1 de 2 · ", "Carregando driver 2 de 2 · "], progress.Take(2).Select(line => line.Substring(0, line.IndexOf('·') + 2)));
+            Assert.Equal(["e1000.inf", "storage.inf"], progress.Take(2).Select(line => line.Split('·')[1].Trim()).OrderBy(name => name));
+            Assert.Equal(["Iniciando a rede (wpeutil InitializeNetwork)...", "2 etapa(s) falharam · seguindo para o diagnóstico"], progress.Skip(2));
+            var failures = result.Error!.Split([Environment.NewLine], StringSplitOptions.None);
+            Assert.Equal(2, failures.Length);
+            Assert.StartsWith($"storage.inf: DrvLoad: Unable to load {Path.Combine(drivers, "storage.inf")}", failures[0]);
+            Assert.StartsWith("Rede: wpeutil não encontrado", failures[1]);
+
+            File.Delete(Path.Combine(drivers, "storage.inf"));
+            Environment.SetEnvironmentVariable("PATH", saved.Item2);
+            progress.Clear();
+            result = await WinPeBootstrap.InitializeAsync(progress);
+
+            Assert.Null(result.Error);
+            Assert.Equal(["Carregando driver 1 de 1 · e1000.inf", "Iniciando a rede (wpeutil InitializeNetwork)...", "Ambiente WinPE pronto."], progress);
+        }
+        finally
+        {
+            isWinPe.SetValue(null, saved.Item1);
+            Environment.SetEnvironmentVariable("PATH", saved.Item2);
+            Directory.Delete(drivers, true);
+            Directory.Delete(tools, true);
+        }
     }
 }
