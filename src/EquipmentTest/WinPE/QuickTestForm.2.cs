@@ -96,14 +96,11 @@ internal sealed partial class QuickTestForm : Form
             _audioService.Start();
             UpdateAudioButtons();
         }
-        // The portal sync and the print agent run outside preview; both report where the
-        // connection indicator shows the portal's state.
+        // The portal sync and the print agent run outside preview; the sync shows the portal's
+        // state on the connection indicator.
         _ = SyncPortalAsync();
         if (!_preview && !_screenshot)
-        {
-            _printAgent.StatusChanged += (message, _) => SafeUi(() => _connectionIndicator.AccessibleDescription = "Agente de impressão: " + message);
             _printAgent.Start();
-        }
         _clock.Start();
         _telemetryTimer.Start();
         // Calling RefreshTelemetry once directly fills the values right away instead of waiting
