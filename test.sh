@@ -5,4 +5,6 @@
 set -euo pipefail
 . "$(dirname "$0")/stubs/env.sh"
 dotnet build "$ROOT/Lorvimex.QuickTest.sln" -c Debug
-ip netns exec qt-app dotnet test "$ROOT/Lorvimex.QuickTest.sln" -c Debug --no-build "$@"
+# The print agent's log (AgentLog, under the local application data that Mono takes from
+# XDG_DATA_HOME) goes to the run's folder, not the user's.
+XDG_DATA_HOME=$RUN_DIR/data ip netns exec qt-app dotnet test "$ROOT/Lorvimex.QuickTest.sln" -c Debug --no-build "$@"

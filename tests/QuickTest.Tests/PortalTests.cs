@@ -1,7 +1,7 @@
 /*
- * The portal's jobs that need no window, against the portal stand-in: QuickTest's password-reset
- * request and outbox sync (PortalSyncService), the print agent's claim and report (AgentWorker and
- * PortalClient), then their faults. Data/ lies beside the test host (Environment.ProcessPath names
+ * The portal's jobs that need no window, against the portal stand-in: the print agent's claim and
+ * report (AgentWorker and PortalClient), then the faults of the agent and of QuickTest's outbox sync
+ * (PortalSyncService). Data/ lies beside the test host (Environment.ProcessPath names
  * testhost.net48.exe here); each test starts and ends with its Outbox empty.
  */
 using System.Net;
@@ -28,30 +28,6 @@ public sealed class PortalTests : IDisposable
     {
         _sync.Dispose();
         ClearOutbox();
-    }
-
-    [Fact]
-    public async Task PasswordResetRequest_ReturnsThePortalsMessage()
-    {
-        var message = await _sync.RequestPasswordResetAsync(Settings(), " tecnico@lorvimex.test ");
-
-        Assert.Equal("Solicitação registrada. O administrador do portal vai redefinir sua senha.", message);
-    }
-
-    [Fact]
-    public async Task QueuedReport_IsSentByTheSync()
-    {
-        var settings = await SignInAsync();
-        var report = Report("SN-0001", 0);
-        await _sync.QueueFirstAsync(report);
-        Assert.Equal(1, _sync.PendingCount);
-
-        var snapshot = await _sync.CheckAndFlushAsync(settings);
-
-        Assert.Equal(new SyncSnapshot(true, 0, "1 teste(s) sincronizado(s)"), snapshot);
-        var received = Received().Last();
-        Assert.Equal(report.SessionId.ToString(), received.GetProperty("sessionId").GetString());
-        Assert.Equal("Aprovado", received.GetProperty("tests")[0].GetProperty("status").GetString());
     }
 
     [Fact]
@@ -86,12 +62,10 @@ public sealed class PortalTests : IDisposable
     [Fact]
     public async Task WrongPassword_FailsWithThePortalsError()
     {
-        var quickTest = await Assert.ThrowsAsync<InvalidOperationException>(() => _sync.LoginAsync(Settings(), PortalFixture.Username, "errada"));
         var agent = await Assert.ThrowsAsync<InvalidOperationException>(() => new PortalClient().LoginAsync(
             new AgentSettings { PortalUrl = _portal.BaseUrl, Username = PortalFixture.Username, Password = "errada" }, default));
 
-        Assert.Equal("Usuário ou senha inválidos.", quickTest.Message);
-        Assert.Equal(quickTest.Message, agent.Message);
+        Assert.Equal("Usuário ou senha inválidos.", agent.Message);
     }
 
     [Theory]

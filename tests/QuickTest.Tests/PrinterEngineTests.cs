@@ -91,16 +91,30 @@ public class PrinterEngineTests
     [Fact]
     public void AgentLog_SwapsToThePreviousLogPastTwoMebibytes()
     {
-        var (log, previous) = (Path.Combine(AgentLog.FolderPath, "agent.log"), Path.Combine(AgentLog.FolderPath, "agent.previous.log"));
-        Directory.CreateDirectory(AgentLog.FolderPath);
-        File.WriteAllText(previous, "mais antigo");
-        File.WriteAllText(log, new string('x', 2 * 1024 * 1024 + 1));
+        // The user's local application data, which Mono takes from XDG_DATA_HOME, points at a
+        // folder of the test's own while it runs.
+        var saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "agentlog-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try
+        {
+            Assert.StartsWith(data, AgentLog.FolderPath);
+            var (log, previous) = (Path.Combine(AgentLog.FolderPath, "agent.log"), Path.Combine(AgentLog.FolderPath, "agent.previous.log"));
+            Directory.CreateDirectory(AgentLog.FolderPath);
+            File.WriteAllText(previous, "mais antigo");
+            File.WriteAllText(log, new string('x', 2 * 1024 * 1024 + 1));
 
-        AgentLog.Write("Falha ao imprimir.", new InvalidOperationException("sem papel"));
+            AgentLog.Write("Falha ao imprimir.", new InvalidOperationException("sem papel"));
 
-        Assert.Equal(2 * 1024 * 1024 + 1, new FileInfo(previous).Length);
-        var text = File.ReadAllText(log);
-        Assert.Matches(@"^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\] Falha ao imprimir\.", text);
-        Assert.Contains("System.InvalidOperationException: sem papel", text);
+            Assert.Equal(2 * 1024 * 1024 + 1, new FileInfo(previous).Length);
+            var text = File.ReadAllText(log);
+            Assert.Matches(@"^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\] Falha ao imprimir\.", text);
+            Assert.Contains("System.InvalidOperationException: sem papel", text);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+            Directory.Delete(data, true);
+        }
     }
 }

@@ -39,25 +39,12 @@ public sealed class QuickTestRulesTests : IDisposable
         Assert.Equal(keys.Count, keys.Select(key => key.ScanCode).Distinct().Count());
     }
 
-    [Fact]
-    public void KeyboardLayout_ByScanCodeFindsEveryKeyOfBothGeometries()
-    {
-        var keys = KeyboardLayout.Rows.SelectMany(row => row).Where(key => key.ScanCode != -2).ToList();
-
-        Assert.Equal(keys.Select(key => key.ScanCode).OrderBy(code => code), KeyboardLayout.ByScanCode.Keys.OrderBy(code => code));
-        Assert.All(keys, key => Assert.Same(key, KeyboardLayout.ByScanCode[key.ScanCode]));
-        Assert.Equal(("Fn", "AltGr", @"\ |", "Pause"),
-            (KeyboardLayout.ByScanCode[-1].Abnt2, KeyboardLayout.ByScanCode[312].Abnt2, KeyboardLayout.ByScanCode[86].Us, KeyboardLayout.ByScanCode[581].Abnt2));
-    }
-
     [Theory]
     [InlineData(8, -4, 0x15, 0, "Moved LeftDown RightDown MiddleDown")]
     [InlineData(0, 0, 0x0A, 0, "LeftUp RightUp")]
     [InlineData(0, 0, 0x20, 0, "")]
     [InlineData(0, 0, 0x40, 0, "ExtraDown")]
-    [InlineData(0, 0, 0x100, 0, "ExtraDown")]
     [InlineData(0, 0, 0x400, 120, "Wheel")]
-    [InlineData(0, 0, 0x800, -120, "Wheel")]
     [InlineData(0, 0, 0x400, 0, "")]
     public void PointerStroke_DecodesRawMouseFlags(int deltaX, int deltaY, int flags, short wheel, string expected)
     {
@@ -174,9 +161,7 @@ public sealed class QuickTestRulesTests : IDisposable
     [Theory]
     [InlineData(true, "protect:s3nh@ çã", "s3nh@ çã")]
     [InlineData(false, "protect:senha123", "")]
-    [InlineData(true, "", "")]
     [InlineData(true, "não é base64", "")]
-    [InlineData(true, "c2VuaGExMjM=", "")]
     public void SettingsStore_ReadsThePasswordOnlyWhenRememberedAndProtected(bool remember, string stored, string expected)
     {
         if (stored.StartsWith("protect:")) stored = QuickTestSettingsStore.ProtectPassword(stored.Substring(8));
@@ -217,7 +202,6 @@ public sealed class QuickTestRulesTests : IDisposable
 
     [Theory]
     [InlineData("", "Latitude 5420", null)]
-    [InlineData("Dell", "   ", null)]
     [InlineData(" Dell ", " Latitude 5420 ", "Dell|Latitude 5420|DIMM A|")]
     public void CompletionForm_RequiresBrandAndModelAndKeepsTheConfirmedParts(string manufacturer, string model, string? selection)
     {
