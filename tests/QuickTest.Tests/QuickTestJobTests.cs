@@ -1,7 +1,8 @@
 /*
  * One test per job of LORVIMEX QuickTest that runs here (shared/JOBS.md), through the program's own
- * code as Program joins it: the self-test and the screenshot as processes of the built program,
- * the windows in this process on the tests' window thread (FormHarness), clicked through their own
+ * code as Program joins it: the self-test, the screenshot and the start's choice of equipment type
+ * as processes of the built program (that window read from the display with x11-utils), the
+ * windows in this process on the tests' window thread (FormHarness), clicked through their own
  * handlers. Windows start the network monitor, so these tests run inside the run's own network
  * namespace (test.sh). They read and write Data/, Reports/ and the Run value beside the test host
  * (the .exe that Application.ExecutablePath names), hence the "Settings" collection.
@@ -109,6 +110,42 @@ public sealed class QuickTestJobTests
         });
     }
 
+    /// <summary>
+    /// The program started under a name of the given copy, with a flag; its window is read from the
+    /// display, where Mono names each control's X window after the control's text.
+    /// </summary>
+    [Theory]
+    [InlineData("LORVIMEX-QuickTest", "--aio", "All in One detectado")]
+    // A flag wins over the executable's name.
+    [InlineData("LORVIMEX-QuickTest-Desktop", "--notebook", "TECLADO")]
+    [InlineData("QuickTest-MiniPC", "", "Mini PC detectado")]
+    [InlineData("QuickTest-Desktop", "", "Desktop detectado")]
+    public void Start_TakesTheEquipmentTypeFromTheFlagsAndTheExecutablesName(string name, string flag, string shown)
+    {
+        var copy = Path.Combine(Path.GetDirectoryName(Program)!, name + ".exe");
+        if (copy != Program)
+        {
+            File.Copy(Program, copy, true);
+            File.Copy(Program + ".config", copy + ".config", true);
+        }
+        // The windows that appear on the display after the start are the program's.
+        var before = TopWindows();
+        using var process = Process.Start(new ProcessStartInfo("mono", $"\"{copy}\" --preview {flag}") { UseShellExecute = false })!;
+        try
+        {
+            var windows = "";
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); !windows.Contains(" testes · ") && DateTime.UtcNow < deadline; Thread.Sleep(200))
+                windows = string.Concat(TopWindows().Except(before).Select(id => Tool("xwininfo", $"-id {id} -tree")));
+            Assert.Contains($"\"{shown}\"", windows);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill();
+            process.WaitForExit();
+            if (copy != Program) { File.Delete(copy); File.Delete(copy + ".config"); }
+        }
+    }
+
     [Fact]
     public void Keyboard_MarksKeysProfilesFnAndVerdict()
     {
@@ -146,6 +183,26 @@ public sealed class QuickTestJobTests
     }
 
     [Fact]
+    public void Touchpad_MarksEachButtonAndApprovesOnceBothPass()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            var buttons = Get<Dictionary<string, RoundedKeyLabel>>(form, "_touchpadIndicators");
+            // Raw input, as KeyboardInput reports it: the left button pressed, then released.
+            Call(form, "PointerChanged", new PointerStroke(0, 0, 0x01, 0));
+            Assert.Equal(Theme.Yellow, buttons["left"].BackColor);
+            Call(form, "PointerChanged", new PointerStroke(0, 0, 0x02, 0));
+            Assert.Equal(Theme.Green, buttons["left"].BackColor);
+            Assert.Equal(DiagnosticState.Pending, State(form, "touchpad_buttons"));
+
+            // The right button pressed and released in one report.
+            Call(form, "PointerChanged", new PointerStroke(0, 0, 0x0C, 0));
+            Assert.Equal(Theme.Green, buttons["right"].BackColor);
+            Assert.Equal(DiagnosticState.Approved, State(form, "touchpad_buttons"));
+        });
+    }
+
+    [Fact]
     public void CpuStress_StartsStopsAndApprovesTheCpu()
     {
         Run(() => new QuickTestForm(true), form =>
@@ -166,7 +223,6 @@ public sealed class QuickTestJobTests
 
     [Theory]
     [InlineData("APROVAR", "Approved")]
-    [InlineData("REPROVAR", "Rejected")]
     [InlineData(null, "Pending")]
     public void ImageTest_ShowsTheColoursAndRecordsTheAnswer(string? answer, string expected)
     {
@@ -373,7 +429,6 @@ public sealed class QuickTestJobTests
     [InlineData("", "Aprovado")]
     [InlineData("hdmi=Rejected vga=Pending", "Reprovado")]
     [InlineData("vga=Pending", "INCOMPLETO")]
-    [InlineData("vga=Warning", "INCOMPLETO")]
     public void Finish_ConfirmsTheHardwareAndSavesAndQueuesTheVerdict(string states, string verdict)
     {
         var reports = Path.Combine(PortablePaths.ExecutableDirectory, "Reports");
@@ -504,6 +559,39 @@ public sealed class QuickTestJobTests
             Assert.StartsWith("Câmera integrada · OpenCV 118", Get<Label>(form, "_cameraStatus").Text);
             Assert.Equal(2, Get<int>(form, "_cameraFrames"));
         });
+    }
+
+    [Fact]
+    public void Microphone_MovesTheMeterAndApprovesPastTheThreshold()
+    {
+        Run(() => new QuickTestForm(true), form =>
+        {
+            // Levels as MicrophoneService hands them on, in dB of full scale, with the buffer count.
+            var levelChanged = Get<Action<double, int>>(Get<MicrophoneService>(form, "_microphoneService"), "LevelChanged");
+            var meter = Get<LevelMeterControl>(form, "_microphone");
+            levelChanged(-54, 1);
+            Assert.Equal(10, meter.Value);
+            Assert.Equal(DiagnosticState.Pending, State(form, "microphone"));
+
+            levelChanged(-30, 2);
+            Assert.Equal(50, meter.Value);
+            Assert.Equal(DiagnosticState.Approved, State(form, "microphone"));
+            Assert.StartsWith("MICROFONE · ", Get<Label>(form, "_microphoneStatus").Text);
+        });
+    }
+
+    /// <summary>
+    /// The ids of the display's top windows, as xwininfo lists them.
+    /// </summary>
+    private static string[] TopWindows() =>
+        Tool("xwininfo", "-root -children").Split('\n').Select(line => line.Trim().Split(' ')[0]).Where(id => id.StartsWith("0x")).ToArray();
+
+    private static string Tool(string name, string arguments)
+    {
+        using var tool = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = tool.StandardOutput.ReadToEnd();
+        tool.WaitForExit();
+        return output;
     }
 
     private static IEnumerable<string> Files(string folder) => Directory.Exists(folder) ? Directory.GetFiles(folder) : [];

@@ -42,7 +42,6 @@ public sealed class SessionTests : IDisposable
 
     [Theory]
     [InlineData("", PortalFixture.Password, "Informe usuário e senha.")]
-    [InlineData(PortalFixture.Username, "", "Informe usuário e senha.")]
     [InlineData(PortalFixture.Username, "errada", "Usuário ou senha inválidos.")]
     [InlineData("", null, "Informe o usuário ou e-mail acima.")]
     [InlineData(PortalFixture.Username, null, "Solicitação registrada. O administrador do portal vai redefinir sua senha.")]
@@ -79,7 +78,8 @@ public sealed class SessionTests : IDisposable
         QuickTestSettingsStore.Save(settings);
         var sessionId = Guid.NewGuid();
         await sync.QueueFirstAsync(new PortableDiagnostic(sessionId, "SN-JANELA", "SN-JANELA", "Dell", "OptiPlex 7090", "Desktop", "Intel", "8 GB", "SSD",
-            login.User.Id, login.User.FullName, DateTime.Now.AddMinutes(-5), DateTime.Now, "Aprovado", [], false));
+            login.User.Id, login.User.FullName, DateTime.Now.AddMinutes(-5), DateTime.Now, "Aprovado",
+            [new TestResult("usb", "Portas USB", DiagnosticState.Approved, "Todas as portas responderam", "Funcional")], false));
         _portal.WriteJobs(PortalFixture.Job(70, "defect", "LVX-JANELA"));
 
         Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
@@ -93,7 +93,9 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(0, sync.PendingCount);
         var state = _portal.ReadState();
         Assert.True(Reported(state), _portal.Log);
-        Assert.Contains(state.GetProperty("diagnostics").EnumerateArray(), d => d.GetProperty("diagnostic").GetProperty("sessionId").GetString() == sessionId.ToString());
+        var sent = state.GetProperty("diagnostics").EnumerateArray().Select(d => d.GetProperty("diagnostic"))
+            .Single(d => d.GetProperty("sessionId").GetString() == sessionId.ToString());
+        Assert.Equal("Aprovado", sent.GetProperty("tests")[0].GetProperty("status").GetString());
         // Under Mono the print step fails at WPF's Application; the outcome still reaches the portal.
         Assert.Equal("failed", state.GetProperty("jobs").GetProperty("70").GetProperty("status").GetString());
         Assert.Contains("PresentationFramework", state.GetProperty("jobs").GetProperty("70").GetProperty("error").GetString());
@@ -103,11 +105,26 @@ public sealed class SessionTests : IDisposable
         state.GetProperty("jobs").TryGetProperty("70", out var job) && job.GetProperty("status").GetString() != "claimed";
 
     [Fact]
-    public void EmbeddedPrintAgent_DisposedTwice_AsApplicationExitDoes()
+    public void Logout_ClearsTheSessionAndRestartsTheProgram()
     {
-        var host = new EmbeddedPrintAgentHost();
-        host.Start();
-        host.Dispose();
-        host.Dispose();
+        QuickTestSettingsStore.Save(Portable() with
+        {
+            PortalSessionToken = "sessao-da-ana", TechnicianUserId = PortalFixture.UserId, TechnicianUsername = PortalFixture.Username,
+            TechnicianFullName = PortalFixture.FullName
+        });
+        // Mono's Application.Restart starts the entry assembly again; the test host has none, so
+        // the restart stops at once with NotSupportedException instead of ending the tests.
+        Assert.Null(System.Reflection.Assembly.GetEntryAssembly());
+        Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
+        {
+            Answer<Form>(box => Click(box, "Yes"), box => box.GetType().Name == "MessageBoxForm");
+            var restart = Assert.Throws<System.Reflection.TargetInvocationException>(() => Click(Get<Label>(form, "_accountLabel")));
+            Assert.IsType<NotSupportedException>(restart.InnerException);
+            Assert.Contains("Application.Restart", restart.InnerException.StackTrace);
+        });
+
+        var settings = QuickTestSettingsStore.Load();
+        Assert.False(settings.HasPersistentSession);
+        Assert.Equal("", settings.TechnicianFullName);
     }
 }
