@@ -84,9 +84,11 @@ public sealed class SessionTests : IDisposable
 
         Run(() => new QuickTestForm(false, forcedEquipmentType: "Desktop"), form =>
         {
-            // The window stays open until the sync has answered and the agent has reported the job.
-            Until(() => Get<Label>(form, "_connectionIndicator").ForeColor == Theme.Green && Reported(_portal.ReadState()));
-            Assert.Equal(Theme.Green, Get<Label>(form, "_connectionIndicator").ForeColor);
+            // The window stays open until the sync has answered (the indicator starts green, with no
+            // description) and the agent has reported the job.
+            var indicator = Get<Label>(form, "_connectionIndicator");
+            Until(() => indicator.AccessibleDescription is not null && Reported(_portal.ReadState()));
+            Assert.Equal((Theme.Green, "1 teste(s) sincronizado(s)"), (indicator.ForeColor, indicator.AccessibleDescription));
             Assert.DoesNotContain("aguardando sincronização", Get<Label>(form, "_footerStatus").Text);
         });
 
