@@ -1,8 +1,8 @@
 /*
  * The portal's jobs as the window joins them, against the portal stand-in: the login screen, the
- * technician in the header, the sync of the outbox when the window is shown, and the embedded
- * print agent; then the faults on the login screen. Data/ lies beside the test host; every test
- * puts back the settings it found.
+ * technician in the header, the sync of the outbox when the window is shown, the embedded print
+ * agent, and the logout through the technician's name; then the faults on the login screen. Data/
+ * lies beside the test host; every test puts back the settings it found.
  */
 using static Lorvimex.QuickTest.Tests.FormHarness;
 
