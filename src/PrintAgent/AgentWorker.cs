@@ -2,8 +2,8 @@
  * Runs a background loop that reloads settings each pass, polls the portal for a job, prints it on
  * an STA thread and reports the outcome back to the portal. Progress is raised through
  * StatusChanged as text plus an online flag. The error text of a failed pass is kept in lastError
- * and sent with the next poll. Start is ignored while a loop is running. Stop and Dispose cancel
- * the loop without waiting for it to finish.
+ * and sent with the next poll. Start is ignored while a loop is running and not stopped. Stop and
+ * Dispose cancel the loop without waiting for it to finish.
  */
 using System;
 using System.Threading;
@@ -33,9 +33,9 @@ public sealed class AgentWorker : IDisposable
 
     public void Start()
     {
-        // A running loop is left alone. Once the loop has ended, Start creates a new token source
-        // and a new loop.
-        if (_loop is { IsCompleted: false }) return;
+        // A running loop is left alone. Once the loop has ended or been stopped, Start creates a new
+        // token source and a new loop; a stopped loop still finishing ends on its own token.
+        if (_loop is { IsCompleted: false } && _cts is { IsCancellationRequested: false }) return;
         _cts = new CancellationTokenSource();
         _loop = RunAsync(_cts.Token);
     }

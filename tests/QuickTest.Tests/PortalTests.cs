@@ -44,6 +44,9 @@ public sealed class PortalTests : IDisposable
         using var worker = new AgentWorker(() => settings);
 
         worker.Start();
+        // Stopped and started again at once, as a change of settings does: a loop still runs.
+        worker.Stop();
+        worker.Start();
         // Under Mono the print step fails at WPF's Application, so the outcome is "failed", and
         // the failure's message goes out again as lastError with the next claim.
         var state = await _portal.WaitForStateAsync(value =>
@@ -90,6 +93,9 @@ public sealed class PortalTests : IDisposable
         // The stand-in refuses a report without a serial number, as the portal does.
         var (sent, refused, later) = (Report("SN-0002", 0), Report("", 10), Report("SN-0003", 20));
         foreach (var report in new[] { later, refused, sent }) await _sync.QueueFirstAsync(report);
+        // A damaged file, first in the order, is passed over and stays.
+        var damaged = Path.Combine(Outbox, "0-damaged.json");
+        File.WriteAllText(damaged, "{\"diagnostic\":");
         int before = Received().Count();
 
         var snapshot = await _sync.CheckAndFlushAsync(settings);
@@ -97,6 +103,7 @@ public sealed class PortalTests : IDisposable
         Assert.False(snapshot.Online);
         Assert.StartsWith("Diagnóstico inválido", snapshot.Message);
         Assert.Collection(Directory.GetFiles(Outbox, "*.json").OrderBy(path => path),
+            path => Assert.Equal(damaged, path),
             path => Assert.Contains(refused.SessionId.ToString("N"), path),
             path => Assert.Contains(later.SessionId.ToString("N"), path));
         Assert.Equal(new[] { sent.SessionId.ToString() }, Received().Skip(before).Select(value => value.GetProperty("sessionId").GetString()));

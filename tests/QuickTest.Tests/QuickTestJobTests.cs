@@ -111,6 +111,8 @@ public sealed class QuickTestJobTests
         {
             var titles = All(form).OfType<GlowCardPanel>().SelectMany(card => card.Controls.OfType<Label>()).Select(label => label.Text).ToList();
             Assert.Equal(cards, string.Join(" ", CardTitles.Where(titles.Contains)));
+            // A mouse's raw input adds no touchpad result where the layout has no touchpad.
+            Call(form, "PointerChanged", new PointerStroke(0, 0, 0x01, 0));
             Assert.Equal(results, string.Join(" ", Results(form).Keys));
         });
     }
@@ -223,6 +225,15 @@ public sealed class QuickTestJobTests
             Assert.Equal(new TestResult("cpu", "CPU Stress", DiagnosticState.Approved, "Stress encerrado pelo técnico", "Funcional"), Results(form)["cpu"]);
             Call(form, "RefreshTelemetry");
             Assert.Equal("CPU STRESS TESTADO", Get<Label>(form, "_cpuLoadValue").Text);
+
+            // Stopped and started again at once, while the stopped run's task is still ending: the
+            // new run keeps going.
+            Click(button);
+            Click(button);
+            Click(button);
+            Thread.Sleep(1000);
+            Assert.True(Get<CpuStressRunner>(form, "_cpuStress").Running);
+            Click(button);
         });
     }
 
@@ -677,14 +688,26 @@ public sealed class QuickTestJobTests
         var disk = Directory.GetDirectories("/sys/block").OrderBy(path => path, StringComparer.Ordinal)
             .First(path => Directory.Exists(Path.Combine(path, "device")));
         var size = HardwareProbe.Bytes(ulong.Parse(File.ReadAllText(Path.Combine(disk, "size")).Trim()) * 512);
-        Run(() => new QuickTestForm(true), form =>
+        // Disk life from Tools/smartctl.exe beside the program: here a script that writes more to
+        // its error stream than a pipe holds before its JSON.
+        var tools = Path.Combine(PortablePaths.ExecutableDirectory, "Tools");
+        Directory.CreateDirectory(tools);
+        var smartctl = Path.Combine(tools, "smartctl.exe");
+        File.WriteAllText(smartctl, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho '{\"nvme_smart_health_information_log\":{\"percentage_used\":3}}'\n");
+        Process.Start("chmod", $"+x \"{smartctl}\"")!.WaitForExit();
+        try
         {
-            string Value(string title) => Card(form, title).Controls.OfType<Label>().Last().Text;
-            Until(() => Value("DISCO") != "Lendo hardware...");
+            Run(() => new QuickTestForm(true), form =>
+            {
+                string Value(string title) => Card(form, title).Controls.OfType<Label>().Last().Text;
+                Until(() => Value("DISCO") != "Lendo hardware...");
 
-            Assert.Equal(processor, Value("PROCESSADOR"));
-            Assert.StartsWith("Disco 0: ", Value("DISCO"));
-            Assert.Contains($" · {size} · ", Value("DISCO"));
-        });
+                Assert.Equal(processor, Value("PROCESSADOR"));
+                Assert.StartsWith("Disco 0: ", Value("DISCO"));
+                Assert.Contains($" · {size} · ", Value("DISCO"));
+                Assert.Equal("VIDA ÚTIL 97%", Get<Label>(form, "_diskHealthValue").Text);
+            });
+        }
+        finally { Directory.Delete(tools, true); }
     }
 }

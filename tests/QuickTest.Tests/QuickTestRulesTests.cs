@@ -67,7 +67,8 @@ public sealed class QuickTestRulesTests : IDisposable
         Assert.Equal(fn, new KeyboardStroke(0x3B, virtualKey).IsFnCombination);
 
     /// <summary>
-    /// Each channel's tone over one second from the start, measured by its sign changes.
+    /// Each channel's tone over one second from the start, or from the given second, measured by
+    /// its sign changes.
     /// </summary>
     [Theory]
     [InlineData("Left", 650, 0)]
@@ -78,13 +79,16 @@ public sealed class QuickTestRulesTests : IDisposable
     [InlineData("Pulses", 295, 295)]
     // The automatic cycle starts with 1.5 s of the left channel at 520 Hz.
     [InlineData("Automatic", 520, 0)]
-    public void DiagnosticSignal_PlaysEachModeOnItsChannels(string mode, int leftHz, int rightHz)
+    // Its sweep from 5.5 s to 6.5 s rises from 920 Hz to 2,320 Hz, 1,620 Hz on average.
+    [InlineData("Automatic", 1620, 1620, 5.5)]
+    public void DiagnosticSignal_PlaysEachModeOnItsChannels(string mode, int leftHz, int rightHz, double from = 0)
     {
         var signal = new DiagnosticSignal { Mode = SpeakerMode.Treble };
         signal.Read(new float[8820], 0, 8820);
         // Choosing a mode starts its pattern over.
         signal.Mode = (SpeakerMode)Enum.Parse(typeof(SpeakerMode), mode);
         var buffer = new float[88200];
+        signal.Read(new float[(int)(from * 88200)], 0, (int)(from * 88200));
 
         Assert.Equal(buffer.Length, signal.Read(buffer, 0, buffer.Length));
         Assert.Equal(leftHz, Tone(buffer, 0), leftHz * 0.02 + 2);

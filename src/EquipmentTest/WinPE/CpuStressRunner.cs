@@ -27,7 +27,8 @@ internal sealed class CpuStressRunner : IDisposable
             _cancellation = new CancellationTokenSource();
             _running = true;
             _completed = false;
-            var token = _cancellation.Token;
+            var cancellation = _cancellation;
+            var token = cancellation.Token;
             _ = Task.Run(async () =>
             {
                 // At least one worker is started even if the processor count reports less.
@@ -40,9 +41,11 @@ internal sealed class CpuStressRunner : IDisposable
                 }
                 finally
                 {
-                    try { _cancellation?.Cancel(); } catch { }
+                    // Only this run's own token and flag: a Stop followed quickly by Start has
+                    // already handed both to the next run.
+                    try { cancellation.Cancel(); } catch { }
                     try { await Task.WhenAll(workers); } catch { }
-                    lock (_gate) _running = false;
+                    lock (_gate) if (_cancellation == cancellation) _running = false;
                 }
             });
         }

@@ -341,14 +341,16 @@ internal sealed class HardwareTelemetry : IDisposable
             using var process = Process.Start(psi);
             if (process == null) return null;
 
-            // Output is read to the end before waiting. The process then gets 15 seconds to exit;
-            // on timeout its whole tree is killed and null is returned.
-            var json = process.StandardOutput.ReadToEnd();
+            // Both streams are read while waiting, so a full pipe never stalls the tool. It gets 15
+            // seconds to exit; on timeout its whole tree is killed and null is returned.
+            var output = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(15000))
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
                 return null;
             }
+            var json = output.Result;
 
             // A JSON parse error, like any other failure in this method, reaches the catch and
             // yields null.

@@ -100,8 +100,11 @@ sealed class PortalSyncService : IDisposable
             foreach (var path in Directory.EnumerateFiles(_outbox, "*.json").OrderBy(value => value))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var queued = JsonSerializer.Deserialize<QueuedDiagnostic>(await File.ReadAllTextAsync(path, cancellationToken), Json);
-                // A file that deserializes to null is skipped and left in the outbox.
+                QueuedDiagnostic? queued;
+                try { queued = JsonSerializer.Deserialize<QueuedDiagnostic>(await File.ReadAllTextAsync(path, cancellationToken), Json); }
+                catch (JsonException) { queued = null; }
+                // A file that deserializes to null, or holds no valid JSON, is skipped and left in
+                // the outbox.
                 if (queued is null) continue;
                 // If sending throws, the loop stops here, and this file and every later one stay
                 // queued for the next flush.

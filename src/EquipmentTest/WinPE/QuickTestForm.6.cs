@@ -267,11 +267,12 @@ internal sealed partial class QuickTestForm :Form
         // The extra button counts as wheel on a touchpad and as middle on a trackpoint.
         if(stroke.ExtraDown)MarkPointer(indicators,_pointerMode==PointerMode.Touchpad?"wheel":"middle");
         // Only indicators whose Tag is true are counted. Only touchpad mode records an automatic
-        // result, and only once every indicator has passed.
+        // result, and only once every indicator has passed; a layout without touchpad buttons
+        // (all-in-one, desktop) has none to pass.
         int passed=indicators.Values.Count(label=>Equals(label.Tag,true));
         _pointerStatus.Text=$"{(_pointerMode==PointerMode.Touchpad?"TOUCHPAD":"TRACKPOINT")} · {passed}/{indicators.Count} funções";
         _pointerStatus.ForeColor=passed==indicators.Count?Theme.Green:Theme.Cyan;
-        if(_pointerMode==PointerMode.Touchpad&&passed==indicators.Count)SetAutomaticResult("touchpad_buttons",true,"Botões esquerdo e direito detectados");
+        if(_pointerMode==PointerMode.Touchpad&&indicators.Count>0&&passed==indicators.Count)SetAutomaticResult("touchpad_buttons",true,"Botões esquerdo e direito detectados");
     });
     /// <summary>
     /// Unknown ids are ignored. Setting Tag to true is what marks the function as passed.

@@ -28,6 +28,11 @@ internal sealed class DiagnosticSignal : ISampleProvider
     /// Counts stereo frames since the last mode change; every time value is derived from it.
     /// </summary>
     private long _sample;
+    /// <summary>
+    /// The tone's phase, advanced by each frame's own frequency, so a sweep plays the frequency
+    /// that Parameters names at every moment.
+    /// </summary>
+    private double _phase;
     public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(44_100, 2);
     /// <summary>
     /// Resetting the counter restarts the pattern at time zero, so switching to automatic always
@@ -48,7 +53,8 @@ internal sealed class DiagnosticSignal : ISampleProvider
             // Ramps from 0 to 1 over the first 1/18 s of every second, giving a short attack; at
             // time 2.02 s the fade is 0.36.
             var fade = Math.Min(1, (time % 1) * 18);
-            var sample = (float)(Math.Sin(Math.PI * 2 * frequency * time) * volume * fade);
+            _phase = (_phase + Math.PI * 2 * frequency / 44_100.0) % (Math.PI * 2);
+            var sample = (float)(Math.Sin(_phase) * volume * fade);
             buffer[offset + i * 2] = sample * left;
             buffer[offset + i * 2 + 1] = sample * right;
         }
@@ -69,8 +75,8 @@ internal sealed class DiagnosticSignal : ISampleProvider
         if (cycle < 1.5) return (520, 1, 0, .22);
         if (cycle < 3) return (820, 0, 1, .22);
         if (cycle < 5) return (95, 1, 1, .32);
-        // Nominal frequency rises 1,400 Hz per second from 220 Hz; at cycle 6.5 it is 2,320 Hz,
-        // and it reaches 4,420 Hz at 8 s.
+        // The frequency rises 1,400 Hz per second from 220 Hz; at cycle 6.5 it is 2,320 Hz, and it
+        // reaches 4,420 Hz at 8 s.
         if (cycle < 8) return (220 + (cycle - 5) * 1_400, 1, 1, .20);
         return (900, 1, 1, cycle % .45 < .16 ? .28 : 0);
     }
