@@ -15,7 +15,7 @@ namespace Lorvimex.PrintAgent;
 public static class AgentLog
 {
     /// <summary>
-    /// Serializes appends from concurrent callers within this process.
+    /// Serializes rotation and appends from concurrent callers within this process.
     /// </summary>
     private static readonly object Sync = new();
 
@@ -29,16 +29,6 @@ public static class AgentLog
             Directory.CreateDirectory(FolderPath);
             var path = Path.Combine(FolderPath, "agent.log");
 
-            // The limit is strictly greater than 2 * 1024 * 1024 = 2,097,152 bytes. Any older
-            // previous log is deleted first because File.Move fails when the target already
-            // exists.
-            if (File.Exists(path) && new FileInfo(path).Length > 2 * 1024 * 1024)
-            {
-                var previous = Path.Combine(FolderPath, "agent.previous.log");
-                if (File.Exists(previous)) File.Delete(previous);
-                File.Move(path, previous);
-            }
-
             // Uses local time. A passed exception is written in full on the following lines.
             var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}" +
                        (exception is null ? "" : Environment.NewLine + exception) +
@@ -46,6 +36,16 @@ public static class AgentLog
 
             lock (Sync)
             {
+                // The limit is strictly greater than 2 * 1024 * 1024 = 2,097,152 bytes. Any older
+                // previous log is deleted first because File.Move fails when the target already
+                // exists. Under the lock, so two writers never swap the log twice.
+                if (File.Exists(path) && new FileInfo(path).Length > 2 * 1024 * 1024)
+                {
+                    var previous = Path.Combine(FolderPath, "agent.previous.log");
+                    if (File.Exists(previous)) File.Delete(previous);
+                    File.Move(path, previous);
+                }
+
                 File.AppendAllText(path, line);
             }
         }

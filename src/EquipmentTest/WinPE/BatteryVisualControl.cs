@@ -123,10 +123,11 @@ internal sealed class HealthRingControl : Control
         // Each percent adds 3.6°, so 75 gives 270° clockwise from 12 o'clock and 100 closes the
         // circle. A null value draws only the track, and the text then shows a dash.
         if (_value is { } value) e.Graphics.DrawArc(active, rect, -90, Math.Clamp(value, 0, 100) * 3.6F);
+        using Font font = Theme.Font(8.4F, FontStyle.Bold);
         TextRenderer.DrawText(
             e.Graphics,
             _value is { } shown ? $"{shown}%" : "—",
-            Theme.Font(8.4F, FontStyle.Bold),
+            font,
             rect,
             Theme.Text,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
@@ -159,10 +160,11 @@ internal sealed class BatteryDetailsControl : Control
         base.OnPaint(e);
         if (!_available || _battery is null)
         {
+            using Font placeholder = Theme.Font(Math.Max(5.4F, Math.Min(8F, Height / 15F)), FontStyle.Regular);
             TextRenderer.DrawText(
                 e.Graphics,
                 "Telemetria indisponível",
-                Theme.Font(Math.Max(5.4F, Math.Min(8F, Height / 15F)), FontStyle.Regular),
+                placeholder,
                 ClientRectangle,
                 Theme.Muted,
                 TextFormatFlags.NoPadding);

@@ -204,7 +204,8 @@ internal sealed class TouchpadDiagnosticSurface : Control
         var seconds = Running ? Math.Max(0, 10 - (int)(_clock.ElapsedMilliseconds / 1000)) : 10;
         var hint = Running ? $"MOVA SEM LEVANTAR O DEDO · {seconds}s · Esc libera" :
             "Clique aqui para iniciar o teste contínuo de 10s";
-        TextRenderer.DrawText(e.Graphics, hint, Theme.Font(7.5f, FontStyle.Bold),
+        using var font = Theme.Font(7.5f, FontStyle.Bold);
+        TextRenderer.DrawText(e.Graphics, hint, font,
             new Rectangle(8, 6, Math.Max(1, Width - 16), 18), Running ? Theme.Text : Theme.Muted,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
     }

@@ -81,10 +81,11 @@ internal sealed class HardwareGlyphControl : Control
                 // The label text is drawn in both passes in the accent color. Only the outline and
                 // the underline use the pen.
                 GraphicsExtensions.DrawRoundedRectangle(e.Graphics, current, rectangle, 4);
+                using Font font = Theme.Font(6.5F, FontStyle.Bold);
                 TextRenderer.DrawText(
                     e.Graphics,
                     "SSD",
-                    Theme.Font(6.5F, FontStyle.Bold),
+                    font,
                     Rectangle.Round(rectangle),
                     Accent,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -280,10 +280,11 @@ internal static class HardwareProbe
                 }
 
                 var manufacturer = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 23]);
-                var serial = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 26]);
+                // Offset 26 holds the part number string (the serial number's is at 24).
+                var partNumber = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 26]);
                 // Longer structures read the speed from offset 32, shorter ones from offset 21.
                 var speed = length >= 34 ? U16(raw, offset + 32) : U16(raw, offset + 21);
-                slots.Add(new MemorySlot(locator, bytes, speed, manufacturer, serial));
+                slots.Add(new MemorySlot(locator, bytes, speed, manufacturer, partNumber));
             }
 
             // Type 127 is the SMBIOS end-of-table marker, so nothing after it is parsed.

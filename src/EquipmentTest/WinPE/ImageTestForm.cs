@@ -188,8 +188,9 @@ internal sealed class ImageTestForm : Form
         if (disposing)
         {
             _timer.Dispose();
-            // Restores the cursor even when the test was left early with Escape.
-            Cursor.Show();
+            // Restores the cursor when the test was left early with Escape; a finished test has
+            // shown it already.
+            if (_index < Sequence.Length) Cursor.Show();
         }
         base.Dispose(disposing);
     }

@@ -199,6 +199,7 @@ internal static class Theme
 
     private static void ApplyControl(Control control, Palette previous, Palette current)
     {
+        var previousBack = control.BackColor;
         // This logo's backing color equals the Dark Background color, so without this check it
         // would be translated to the Light Background.
         if (control.Name == "PersistentDarkLogo")
@@ -210,8 +211,11 @@ internal static class Theme
         {
             button.FlatAppearance.BorderColor = Translate(button.FlatAppearance.BorderColor, previous, current);
             button.FlatAppearance.CheckedBackColor = Translate(button.FlatAppearance.CheckedBackColor, previous, current);
-            button.FlatAppearance.MouseOverBackColor = Translate(button.FlatAppearance.MouseOverBackColor, previous, current);
-            button.FlatAppearance.MouseDownBackColor = Translate(button.FlatAppearance.MouseDownBackColor, previous, current);
+            // A filled button's hover and press shades come from its accent, not from the palette,
+            // so they are made again from the translated accent.
+            bool filled = button.FlatAppearance.MouseOverBackColor.ToArgb() == ControlPaint.Light(previousBack, 0.08F).ToArgb();
+            button.FlatAppearance.MouseOverBackColor = filled ? ControlPaint.Light(button.BackColor, 0.08F) : Translate(button.FlatAppearance.MouseOverBackColor, previous, current);
+            button.FlatAppearance.MouseDownBackColor = filled ? ControlPaint.Dark(button.BackColor, 0.08F) : Translate(button.FlatAppearance.MouseDownBackColor, previous, current);
         }
         if (control is LinkLabel link)
         {
@@ -267,7 +271,7 @@ internal static class Theme
     /// <summary>
     /// An outlined button uses the accent color, or Cyan if none is given, for its text and border
     /// on Background. A filled button swaps these roles. Because the colors come from the palette,
-    /// ApplyTo can later translate them.
+    /// ApplyTo can later translate them, and it makes a filled button's shades again.
     /// </summary>
     public static Button Button(string text, EventHandler onClick, Color? accent = null, bool filled = false)
     {

@@ -53,13 +53,14 @@ static class Program
         }
 
         // With "--screenshot out.png" the next argument becomes a full output path; with no
-        // following argument the image goes next to the app's base directory.
+        // following argument, or another flag next, the image goes next to the app's base
+        // directory.
         int shotArg = Array.FindIndex(args, argument => argument.Equals("--screenshot", StringComparison.OrdinalIgnoreCase));
         if (shotArg >= 0)
         {
             // Set for this process before the form is built.
             Environment.SetEnvironmentVariable("LORVIMEX_QUICKTEST_VISUAL_PREVIEW", "1");
-            string screenshotPath = shotArg + 1 < args.Length
+            string screenshotPath = shotArg + 1 < args.Length && !args[shotArg + 1].StartsWith("--", StringComparison.Ordinal)
                 ? Path.GetFullPath(args[shotArg + 1])
                 : Path.Combine(AppContext.BaseDirectory, "LORVIMEX-QuickTest-preview.png");
             Directory.CreateDirectory(Path.GetDirectoryName(screenshotPath)!);

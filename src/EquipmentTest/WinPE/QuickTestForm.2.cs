@@ -265,8 +265,11 @@ internal sealed partial class QuickTestForm : Form
 
     private void RenderWifiNetworks(IReadOnlyList<WifiNetwork> networks, string? connectedSsid = null)
     {
-        // Existing rows are removed before rebuilding, and at most four networks are shown.
+        // Existing rows are removed and disposed before rebuilding, and at most four networks are
+        // shown.
+        var oldRows = _networkCards.Controls.Cast<Control>().ToArray();
         _networkCards.Controls.Clear();
+        foreach (var oldRow in oldRows) oldRow.Dispose();
         foreach (WifiNetwork network in networks.Take(4))
             AddWifiNetworkRow(network, network.Ssid.Equals(connectedSsid, StringComparison.OrdinalIgnoreCase));
         // With an empty list, the placeholder is the only child after Clear, so Controls[0] is

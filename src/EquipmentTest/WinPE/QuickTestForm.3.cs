@@ -351,7 +351,7 @@ internal sealed partial class QuickTestForm : Form
         _footerLayout = footer;
         // Each repaint draws a one-pixel Theme.Border line along the top edge as the footer's
         // divider.
-        footer.Paint += (_, e) => e.Graphics.DrawLine(new Pen(Theme.Border), 0, 0, footer.Width, 0);
+        footer.Paint += (_, e) => { using var divider = new Pen(Theme.Border); e.Graphics.DrawLine(divider, 0, 0, footer.Width, 0); };
         footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 58));
         footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 224));

@@ -171,6 +171,9 @@ internal sealed partial class QuickTestForm : Form
         }
 
         _keyboardRowsHost.SuspendLayout();
+        // The old rows are disposed once the new ones stand, when the reused Fn label has left
+        // them.
+        var oldRows = _keyboardRowsHost.Controls.Cast<Control>().ToArray();
         _keyboardRowsHost.Controls.Clear();
         _keyboardRowsHost.RowStyles.Clear();
         _keyLabels.Clear();
@@ -300,6 +303,7 @@ internal sealed partial class QuickTestForm : Form
             _keyboardRowsHost.Controls.Add(grid, 0, r);
         }
         _keyboardRowsHost.ResumeLayout(true);
+        foreach (var oldRow in oldRows) oldRow.Dispose();
 
         if (_fontBaselineCaptured)
         {

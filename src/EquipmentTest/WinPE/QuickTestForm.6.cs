@@ -39,7 +39,7 @@ internal sealed partial class QuickTestForm :Form
         wifi.Controls.Add(_networkCards,0,0);_wifiRefreshButton=CompactButton("ATUALIZAR REDES WI-FI",async(_,_)=>await RefreshWifiNetworksAsync(),Theme.Green);wifi.Controls.Add(_wifiRefreshButton,0,1);layout.Controls.Add(wifi,1,0);
         // The Paint handler draws a vertical border at x = 0 to separate this column from the
         // Wi-Fi list.
-        var ethernet=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,BackColor=Theme.Surface,Padding=new Padding(8,3,0,0),Margin=new Padding(6,0,0,0)};ethernet.Paint+=(_,e)=>e.Graphics.DrawLine(new System.Drawing.Pen(Theme.Border),0,0,0,ethernet.Height);ethernet.RowStyles.Add(new RowStyle(SizeType.Absolute,34));ethernet.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+        var ethernet=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,BackColor=Theme.Surface,Padding=new Padding(8,3,0,0),Margin=new Padding(6,0,0,0)};ethernet.Paint+=(_,e)=>{using var border=new System.Drawing.Pen(Theme.Border);e.Graphics.DrawLine(border,0,0,0,ethernet.Height);};ethernet.RowStyles.Add(new RowStyle(SizeType.Absolute,34));ethernet.RowStyles.Add(new RowStyle(SizeType.Percent,100));
         ethernet.Controls.Add(new Label{Dock=DockStyle.Fill,Text="▣  Ethernet",ForeColor=Theme.Text,Font=Theme.Font(8,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft},0,0);
         // Clicking the Ethernet column asks _networkMonitor to refresh. The resulting Changed
         // event then reaches RenderNetwork.

@@ -522,9 +522,11 @@ void ConfirmFn(string evidence)
     {
         _usbInsertions = 0;
         _usbLocations.Clear();
-        // Old rows are removed before the placeholders are rebuilt, so stale rows never sit beside
-        // new ones.
+        // Old rows are removed and disposed before the placeholders are rebuilt, so stale rows
+        // never sit beside new ones.
+        var oldRows = _usbCards.Controls.Cast<Control>().ToArray();
         _usbCards.Controls.Clear();
+        foreach (var oldRow in oldRows) oldRow.Dispose();
         InitializeUsbPlaceholders();
         _usbMonitor.Reset();
         _usbStatus.Text = "Mapa zerado · remova e conecte o pendrive em cada porta";

@@ -247,7 +247,9 @@ internal sealed class CameraService : IDisposable
     {
         Stop();
         _cts = new CancellationTokenSource();
-        _worker = Task.Run(() => Capture(_cts.Token));
+        // The token is taken here, so the worker never reads a later Start's or Stop's field.
+        var token = _cts.Token;
+        _worker = Task.Run(() => Capture(token));
     }
 
     public void NextCamera() => SwitchCamera(1);
@@ -269,6 +271,8 @@ internal sealed class CameraService : IDisposable
 
     private void Capture(CancellationToken token)
     {
+        // The capture this worker opened; a later worker's capture in the field is not its own.
+        VideoCapture? capture = null;
         try
         {
             // Probing up to eight indices can be slow, so cancellation is checked before using the
@@ -291,15 +295,15 @@ internal sealed class CameraService : IDisposable
                 displayIndex = _selectedPosition;
                 endpoint = endpoints[displayIndex];
             }
-            _capture = new VideoCapture(endpoint.Index, endpoint.Api);
-            if (!_capture.IsOpened())
+            _capture = capture = new VideoCapture(endpoint.Index, endpoint.Api);
+            if (!capture.IsOpened())
             {
                 Failed?.Invoke($"A câmera {displayIndex + 1}/{endpoints.Count} foi detectada, mas não abriu.");
                 return;
             }
-            _capture.Set(VideoCaptureProperties.FrameWidth, 960);
-            _capture.Set(VideoCaptureProperties.FrameHeight, 540);
-            _capture.Set(VideoCaptureProperties.Fps, 20);
+            capture.Set(VideoCaptureProperties.FrameWidth, 960);
+            capture.Set(VideoCaptureProperties.FrameHeight, 540);
+            capture.Set(VideoCaptureProperties.Fps, 20);
             using var frame = new Mat();
             using var gray = new Mat();
             var frames = 0;
@@ -307,7 +311,7 @@ internal sealed class CameraService : IDisposable
             while (!token.IsCancellationRequested)
             {
                 // A failed or empty read waits 80 ms and retries until cancelled.
-                if (!_capture.Read(frame) || frame.Empty()) { Thread.Sleep(80); continue; }
+                if (!capture.Read(frame) || frame.Empty()) { Thread.Sleep(80); continue; }
                 frames++;
                 Cv2.CvtColor(frame, gray, ColorConversionCodes.BGR2GRAY);
                 var brightness = Cv2.Mean(gray).Val0;
@@ -326,9 +330,9 @@ internal sealed class CameraService : IDisposable
         catch (Exception ex) { if (!token.IsCancellationRequested) Failed?.Invoke("Falha na webcam: " + ex.Message); }
         finally
         {
-            _capture?.Release();
-            _capture?.Dispose();
-            _capture = null;
+            capture?.Release();
+            capture?.Dispose();
+            if (_capture == capture) _capture = null;
         }
     }
 

@@ -298,10 +298,6 @@ internal sealed class SettingsForm : Form
 
     private async Task LoadPrintersAsync()
     {
-        // The current texts are captured before the lists are rebuilt and written back afterwards.
-        // This keeps a saved or typed name even when it is not among the installed printers.
-        var assetText = _assetPrinter.Text;
-        var defectText = _defectPrinter.Text;
         try
         {
             // The printer query runs on a pool thread so the window stays responsive. The await
@@ -310,6 +306,11 @@ internal sealed class SettingsForm : Form
             // The dialog may have been closed while the query ran, and its controls must not be
             // updated after disposal.
             if (IsDisposed) return;
+            // The current texts, typed while the query ran included, are captured before the lists
+            // are rebuilt and written back afterwards. This keeps a saved or typed name even when
+            // it is not among the installed printers.
+            var assetText = _assetPrinter.Text;
+            var defectText = _defectPrinter.Text;
             foreach (var combo in new[] { _assetPrinter, _defectPrinter })
             {
                 // BeginUpdate and EndUpdate suspend redrawing while a list is refilled; EndUpdate

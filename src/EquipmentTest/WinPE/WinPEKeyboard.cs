@@ -423,6 +423,8 @@ internal sealed class LoginForm : System.Windows.Forms.Form
     protected override void Dispose(bool disposing)
     {
         if (disposing) _portal.Dispose();
+        // The logo was loaded from its file; releasing the image frees the file too.
+        if (disposing) foreach (var logo in Controls.Find("PersistentDarkLogo", true).OfType<PictureBox>()) logo.Image?.Dispose();
         base.Dispose(disposing);
     }
 }
