@@ -110,19 +110,19 @@ static class Program
                 if (!initialSettings.HasPersistentSession)
                     using (var login = new LoginForm(initialSettings)) login.ShowDialog();
             }
-            // The AIO option appears only under WinPE and never in preview mode.
-            bool showAio = WinPeBootstrap.IsWinPe && !preview;
+            // Kiosk mode applies only under WinPE and never in preview mode.
+            bool kiosk = WinPeBootstrap.IsWinPe && !preview;
             string processName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");
             // Explicit flags win over the executable name, with --aio checked before --notebook.
-            // An executable named with MiniPC maps to "Mini PC", and no match leaves the keyboard
-            // choice to the form.
-            string? forcedKeyboard = args.Contains("--aio", StringComparer.OrdinalIgnoreCase)
+            // An executable named with MiniPC maps to "Mini PC", and no match leaves the equipment
+            // type to the form.
+            string? forcedEquipmentType = args.Contains("--aio", StringComparer.OrdinalIgnoreCase)
                 ? "All in One" : args.Contains("--notebook", StringComparer.OrdinalIgnoreCase)
                 ? "Notebook" : processName.Contains("MiniPC", StringComparison.OrdinalIgnoreCase)
                 ? "Mini PC" : processName.Contains("Desktop", StringComparison.OrdinalIgnoreCase)
                 ? "Desktop" : null;
-            Application.Run(new QuickTestForm(preview, showAio, initialSettings.FullScreen,
-                forcedEquipmentType: forcedKeyboard));
+            Application.Run(new QuickTestForm(preview, kiosk, initialSettings.FullScreen,
+                forcedEquipmentType: forcedEquipmentType));
         }
     }
 
