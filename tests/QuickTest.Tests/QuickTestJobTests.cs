@@ -649,7 +649,7 @@ public sealed class QuickTestJobTests
         {
             // Levels as MicrophoneService hands them on, in dB of full scale, with the buffer count.
             var levelChanged = Get<Action<double, int>>(Get<MicrophoneService>(form, "_microphoneService"), "LevelChanged");
-            var meter = Get<LevelMeterControl>(form, "_microphone");
+            var meter = Get<LevelMeterControl>(form, "_microphoneMeter");
             levelChanged(-54, 1);
             Assert.Equal(10, meter.Value);
             Assert.Equal(DiagnosticState.Pending, State(form, "microphone"));

@@ -276,9 +276,9 @@ internal sealed partial class QuickTestForm : Form
             preview.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
             // Zoom mode scales the frame to fit the box and keeps its aspect ratio.
             // DrawCameraPlaceholder draws the camera icon while no frame is shown.
-            _camera.Dock = DockStyle.Fill; _camera.BackColor = Theme.Background; _camera.SizeMode = PictureBoxSizeMode.Zoom;
-            _camera.Paint += DrawCameraPlaceholder;
-            preview.Controls.Add(_camera, 0, 0);
+            _cameraPicture.Dock = DockStyle.Fill; _cameraPicture.BackColor = Theme.Background; _cameraPicture.SizeMode = PictureBoxSizeMode.Zoom;
+            _cameraPicture.Paint += DrawCameraPlaceholder;
+            preview.Controls.Add(_cameraPicture, 0, 0);
             _cameraStatus.Dock = DockStyle.Fill; _cameraStatus.Font = Theme.Font(6.4f, FontStyle.Bold);
             preview.Controls.Add(_cameraStatus, 0, 1);
             layout.Controls.Add(preview, 0, 0);
@@ -294,10 +294,10 @@ internal sealed partial class QuickTestForm : Form
             // The list has a single entry, and the handler does not read which item was chosen.
             // Each committed selection just asks the camera service to move to its next device.
             cameras.Items.Add("Câmera integrada"); cameras.SelectedIndex = 0;
-            cameras.SelectionChangeCommitted += (_, _) => { _cameraFrames = 0; _bestCameraOpenCv = 0; _cameraService.NextCamera(); };
+            cameras.SelectionChangeCommitted += (_, _) => { _cameraFrames = 0; _bestOpenCvSignal = 0; _cameraService.NextCamera(); };
             controls.Controls.Add(cameras, 0, 0);
-            _microphone.Dock = DockStyle.Fill; _microphone.Margin = new Padding(4, 6, 2, 6);
-            controls.Controls.Add(_microphone, 0, 1);
+            _microphoneMeter.Dock = DockStyle.Fill; _microphoneMeter.Margin = new Padding(4, 6, 2, 6);
+            controls.Controls.Add(_microphoneMeter, 0, 1);
             var microphoneActions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 1 };
             microphoneActions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             // The button only starts the microphone service. The level display and status text are

@@ -2,7 +2,7 @@
  * Builds the network panel and the card and button helpers, connects device-service events to the
  * screen and turns keyboard and pointer input into coloured key and indicator labels. Every
  * service handler and input callback does its UI work through SafeUi. Key tracking uses _keysDown,
- * _pressed and _keyLabels together. Pointer indicators count as passed once their Tag is true.
+ * _testedKeys and _keyLabels together. Pointer indicators count as passed once their Tag is true.
  * When a measurement crosses its threshold, a passed check is recorded through SetAutomaticResult.
  */
 using System;
@@ -110,8 +110,8 @@ internal sealed partial class QuickTestForm :Form
             // When the counter starts at zero while a best frame is already held, that frame is
             // shown again before the new one is processed.
             if(_bestCameraFrame!=null && first)ReplacePictureImage(_cameraPreview,_bestCameraFrame,true);
-            else if(_bestCameraFrame!=null && metrics.OpenCvSignal<=_bestCameraOpenCv) {bitmap.Dispose();return;}
-            _bestCameraOpenCv=Math.Max(_bestCameraOpenCv,metrics.OpenCvSignal);
+            else if(_bestCameraFrame!=null && metrics.OpenCvSignal<=_bestOpenCvSignal) {bitmap.Dispose();return;}
+            _bestOpenCvSignal=Math.Max(_bestOpenCvSignal,metrics.OpenCvSignal);
             // A clone is stored because the incoming bitmap is handed to the preview.
             _bestCameraFrame=(System.Drawing.Bitmap)bitmap.Clone();
             ReplacePictureImage(_cameraPreview,bitmap,true);
@@ -124,7 +124,7 @@ internal sealed partial class QuickTestForm :Form
             // Maps −60..0 dB linearly onto 0..100%. For example, −30 dB gives 50%. The pass
             // threshold of over 12% means roughly above −52.8 dB.
             int percent=(int)Math.Clamp((db+60.0)/60.0*100.0,0,100);
-            _microphone.Value=percent;
+            _microphoneMeter.Value=percent;
             _microphoneStatus.Text=$"MICROFONE · {db:0.0} dB · {frames} amostras";
             _microphoneStatus.ForeColor=percent>12?Theme.Green:Theme.Muted;
             // The check is recorded as passed on every level that clears the threshold. No failing
@@ -188,13 +188,13 @@ internal sealed partial class QuickTestForm :Form
         _networkStatus.ForeColor=nic is null?Theme.Red:nic.Connected?Theme.Green:Theme.Yellow;
     }
     /// <summary>
-    /// _keysDown records every pressed scan code so the release can be matched. _pressed only
+    /// _keysDown records every pressed scan code so the release can be matched. _testedKeys only
     /// collects codes that have a drawn key. A held key is shown in yellow.
     /// </summary>
     private void KeyboardPressed(KeyboardStroke stroke)=>SafeUi(()=>
     {
         _keysDown.Add(stroke.ScanCode);
-        if(_keyLabels.ContainsKey(stroke.ScanCode))_pressed.Add(stroke.ScanCode);
+        if(_keyLabels.ContainsKey(stroke.ScanCode))_testedKeys.Add(stroke.ScanCode);
         if(_keyLabels.TryGetValue(stroke.ScanCode,out var mapped))
         {
             mapped.BackColor=Theme.Yellow;mapped.ForeColor=Theme.Background;mapped.BorderColor=Theme.Yellow;mapped.Invalidate();

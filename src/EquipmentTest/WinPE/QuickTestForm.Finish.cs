@@ -47,8 +47,8 @@ internal sealed partial class QuickTestForm : Form
             _telemetry.Dispose();
             // The frame is detached from the picture box before it is disposed, so the control
             // never paints a bitmap that has already been freed.
-            var currentImage = _camera.Image;
-            _camera.Image = null;
+            var currentImage = _cameraPicture.Image;
+            _cameraPicture.Image = null;
             currentImage?.Dispose();
             _bestCameraFrame?.Dispose();
         }
@@ -222,8 +222,8 @@ internal sealed partial class QuickTestForm : Form
     /// </summary>
     private void ContinueCameraEvaluation()
     {
-        if (_bestCameraOpenCv > BlackFrameLevel)
-            SetAutomaticResult("webcam", true, $"Imagem recebida · OpenCV {_bestCameraOpenCv:0.0} · {_cameraFrames} frames");
+        if (_bestOpenCvSignal > BlackFrameLevel)
+            SetAutomaticResult("webcam", true, $"Imagem recebida · OpenCV {_bestOpenCvSignal:0.0} · {_cameraFrames} frames");
     }
 
     private const double BlackFrameLevel = 12;
@@ -235,9 +235,9 @@ internal sealed partial class QuickTestForm : Form
     /// </summary>
     private void DrawCameraPlaceholder(object? sender, PaintEventArgs e)
     {
-        if (_camera.Image is not null) return;
+        if (_cameraPicture.Image is not null) return;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        var center = new Point(_camera.ClientSize.Width / 2, _camera.ClientSize.Height / 2);
+        var center = new Point(_cameraPicture.ClientSize.Width / 2, _cameraPicture.ClientSize.Height / 2);
         using var glow = new Pen(Color.FromArgb(48, Theme.Cyan), 8);
         using var pen = new Pen(Theme.Cyan, 2);
         var rectangle = new Rectangle(center.X - 18, center.Y - 12, 36, 25);

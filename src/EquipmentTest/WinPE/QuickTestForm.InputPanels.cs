@@ -4,7 +4,7 @@
  * partial class. BuildKeyboardPanel creates the card, the profile picker and the last-key display,
  * then calls RebuildKeyboardRows to draw the keys. RebuildKeyboardRows throws away every key label
  * and recreates it from KeyboardLayout.RowsFor(_abnt2). It colours each label from the sets
- * _expectedKeys, _keysDown and _pressed, so a full rebuild is how key state and layout changes
+ * _expectedKeys, _keysDown and _testedKeys, so a full rebuild is how key state and layout changes
  * reach the screen. BuildSystemTestsPanel places the three cards side by side. Each card styles
  * long-lived fields such as _cpuLoadValue or _batteryChargeValue, which other methods keep
  * updating after the build.
@@ -293,7 +293,7 @@ internal sealed partial class QuickTestForm : Form
                     label.ForeColor = Theme.Background;
                     label.BorderColor = Theme.Yellow;
                 }
-                else if (_pressed.Contains(key.ScanCode))
+                else if (_testedKeys.Contains(key.ScanCode))
                 {
                     label.BackColor = Theme.GreenDark;
                     label.BorderColor = Theme.Green;

@@ -4,7 +4,7 @@
  * by test id. InitializeResults seeds pending entries according to whether the machine is an
  * all-in-one, a desktop or a laptop. SetAutomaticResult, SetPhysicalResult and SetInspectionResult
  * then overwrite entries, and each one calls UpdateFooterStatus. Keyboard methods share
- * _expectedKeys, _pressed and _fnConfirmed, and background telemetry and portal work apply their
+ * _expectedKeys, _testedKeys and _fnConfirmed, and background telemetry and portal work apply their
  * control updates through SafeUi.
  */
 using System;
@@ -56,7 +56,7 @@ void ConfirmFn(string evidence)
         // Counts only expected scan codes that have been pressed; keys outside the layout are
         // tallied separately from _unmappedPressed. For example, 80 expected with 78 pressed reads
         // "78 / 80" and stays cyan.
-        var verified = _expectedKeys.Count(_pressed.Contains);
+        var verified = _expectedKeys.Count(_testedKeys.Contains);
         _keyboardStatus.Text = $"{verified} / {_expectedKeys.Count} esperadas · {_unmappedPressed.Count} extras · {(_abnt2 ? "ABNT2" : "US")} · Fn {(_fnConfirmed ? "OK" : "use Fn+F1…F12")}";
         // Green needs every expected key and a non-empty set, so a profile with zero expected keys
         // never shows as complete.
@@ -103,7 +103,7 @@ void ConfirmFn(string evidence)
     /// </summary>
     void ResetKeyboard()
     {
-        _pressed.Clear();
+        _testedKeys.Clear();
         _keysDown.Clear();
         _unmappedPressed.Clear();
         _fnConfirmed = false;
@@ -174,7 +174,7 @@ void ConfirmFn(string evidence)
         _pointerStatus.ForeColor = Theme.Cyan;
         if (!_identity.IsDesktop)
         {
-            _cameraFrames = 0; _bestCameraOpenCv = 0;
+            _cameraFrames = 0; _bestOpenCvSignal = 0;
             _cameraService.Start();
             _microphoneService.Start();
         }

@@ -170,7 +170,7 @@ internal sealed partial class QuickTestForm : Form
             key.Invalidate();
         }
 
-        _microphone.Value = 88;
+        _microphoneMeter.Value = 88;
         _cameraStatus.Text = "Câmera integrada pronta";
         _cameraStatus.ForeColor = Theme.Cyan;
         _microphoneStatus.Text = "Entrada de áudio detectada";

@@ -74,7 +74,7 @@ internal sealed partial class QuickTestForm : Form
     /// </summary>
     private bool _fontBaselineCaptured;
     private readonly Dictionary<int, RoundedKeyLabel> _keyLabels = new();
-    private readonly HashSet<int> _pressed = new();
+    private readonly HashSet<int> _testedKeys = new();
     private readonly HashSet<int> _keysDown = new();
     private readonly HashSet<int> _unmappedPressed = new();
     private readonly HashSet<int> _expectedKeys = new();
@@ -99,7 +99,7 @@ internal sealed partial class QuickTestForm : Form
     /// Frames and best OpenCV reading since the camera last started, and a copy of the best frame.
     /// </summary>
     private int _cameraFrames;
-    private double _bestCameraOpenCv;
+    private double _bestOpenCvSignal;
     private Bitmap? _bestCameraFrame;
     private readonly Label _microphoneStatus = StatusLabel("Abrindo microfone...");
     private readonly Label _usbStatus = StatusLabel("Remova e conecte o pendrive em cada porta");
@@ -112,8 +112,8 @@ internal sealed partial class QuickTestForm : Form
     private readonly Label _diskValue = HardwareLabel();
     private readonly Label _diskHealthValue = new();
     private readonly Label _networkValue = HardwareLabel();
-    private readonly PictureBox _camera = new();
-    private readonly LevelMeterControl _microphone = new();
+    private readonly PictureBox _cameraPicture = new();
+    private readonly LevelMeterControl _microphoneMeter = new();
     private readonly System.Windows.Forms.Timer _clock = new();
     private readonly Label _clockLabel = new();
     private readonly UsbMonitor _usbMonitor = new();
