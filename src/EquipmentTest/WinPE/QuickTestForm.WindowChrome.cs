@@ -26,13 +26,13 @@ internal sealed partial class QuickTestForm : Form
         // The logo is optional and is looked up under the application's base directory; when the
         // file is missing, no PictureBox is added and the Resize handler leaves the separator and
         // title at their starting X positions (126 and 139).
-        var logo = Path.Combine(AppContext.BaseDirectory, "Assets", "logo-lorvimex-white.png");
-        if (File.Exists(logo))
+        var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "logo-lorvimex-white.png");
+        if (File.Exists(logoPath))
         {
             var pictureBox = new PictureBox
             {
                 Name = "PersistentDarkLogo",
-                Image = Image.FromFile(logo),
+                Image = Image.FromFile(logoPath),
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = Theme.LogoBackground,
                 Location = new Point(0, 7),
@@ -240,9 +240,9 @@ internal sealed partial class QuickTestForm : Form
         // −3.68, +4.6 and −0.92 from the centre, and the pen is 31 / 18 ≈ 1.72 thick.
         var button = TitleBarButton("", click, Theme.Cyan, 38);
         button.AccessibleName = "Configurações";
-        button.Paint += (_, event_) =>
+        button.Paint += (_, e) =>
         {
-            event_.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             var centerX = button.ClientSize.Width / 2f;
             var centerY = button.ClientSize.Height / 2f;
             var width = Math.Clamp(button.ClientSize.Width * 0.46f, 13f, 19f);
@@ -252,9 +252,9 @@ internal sealed partial class QuickTestForm : Form
             foreach (var knob in knobs)
             {
                 var y = centerY + knob.Offset;
-                event_.Graphics.DrawLine(pen, centerX - width / 2f, y, centerX + width / 2f, y);
+                e.Graphics.DrawLine(pen, centerX - width / 2f, y, centerX + width / 2f, y);
                 var knobX = centerX + width * knob.X;
-                event_.Graphics.FillEllipse(brush, knobX - 2.2f, y - 2.2f, 4.4f, 4.4f);
+                e.Graphics.FillEllipse(brush, knobX - 2.2f, y - 2.2f, 4.4f, 4.4f);
             }
         };
         return button;
@@ -296,14 +296,14 @@ internal sealed partial class QuickTestForm : Form
     /// </summary>
     private void OpenSettings()
     {
-        var preview = _settings with { FullScreen = _fullScreen || _settings.FullScreen };
-        using var settings = new SettingsForm(preview, _preview);
-        if (settings.ShowDialog(this) != DialogResult.OK) return;
+        var current = _settings with { FullScreen = _fullScreen || _settings.FullScreen };
+        using var dialog = new SettingsForm(current, _preview);
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // The old mode is captured before SetMode so ApplyTo receives the mode being left. Full
         // screen is applied before the typography and layout passes, so those passes size things
         // for the new window bounds.
         var previousMode = Theme.Mode;
-        _settings = settings.SelectedSettings;
+        _settings = dialog.SelectedSettings;
         Theme.SetMode(_settings.ColorTheme);
         Theme.ApplyTo(this, previousMode);
         SetFullScreen(_settings.FullScreen);
