@@ -323,8 +323,8 @@ internal sealed partial class QuickTestForm : Form
     }
 
     /// <summary>
-    /// Builds two indicators in the centre columns, using the same 33/17/17/33 centring as the
-    /// keyboard action row. They are stored in _touchpadIndicators under "left" and "right", so
+    /// Builds two indicators in the centre columns, using 33/17/17/33 centring, close to the
+    /// keyboard action row's 32/18/18/32. They are stored in _touchpadIndicators under "left" and "right", so
     /// lookups must use those exact strings, and a second call replaces the entries.
     /// </summary>
     Control BuildTouchpadButtons()
@@ -342,11 +342,8 @@ internal sealed partial class QuickTestForm : Form
         panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 17));
         panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33));
 
-        foreach (var item in new[] { (1, "left", "ESQUERDO"), (2, "right", "DIREITO") })
+        foreach (var (slot, side, text) in new[] { (1, "left", "ESQUERDO"), (2, "right", "DIREITO") })
         {
-            var slot = item.Item1;
-            var side = item.Item2;
-            var text = item.Item3;
             var label = new RoundedKeyLabel
             {
                 Dock = DockStyle.Fill,
