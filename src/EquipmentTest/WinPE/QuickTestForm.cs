@@ -256,7 +256,7 @@ internal sealed partial class QuickTestForm : Form
             base.WndProc(ref m);
             // Only a result of 1 (HTCLIENT) is reworked, so any other area Windows has already
             // resolved keeps its result.
-            if ((int)m.Result == 1)
+            if ((int)m.Result == (int)HitTest.HTCLIENT)
             {
                 long lParam = m.LParam.ToInt64();
                 // The cursor position arrives in screen coordinates, packed into lParam. The short
@@ -390,9 +390,9 @@ internal sealed partial class QuickTestForm : Form
             _keyboardProfilePicker.Width = (int)Math.Round(178 * scale);
         if (_keyboardArea is { RowStyles.Count: >= 4 })
         {
-            // Header, status and legend rows scale with the interface but are clamped. For
-            // example, at scale 0.5, 30 × 0.5 = 15 is raised to the 20-pixel minimum. Row 1 is not
-            // set here.
+            // The last-key, touchpad-button and verdict rows scale with the interface but are
+            // clamped. For example, at scale 0.5, 30 × 0.5 = 15 is raised to the 20-pixel minimum.
+            // Row 1 is not set here.
             _keyboardArea.RowStyles[0].Height = Math.Clamp((float)Math.Round(30 * scale), 20f, 40f);
             _keyboardArea.RowStyles[2].Height = Math.Clamp((float)Math.Round(31 * scale), 20f, 44f);
             _keyboardArea.RowStyles[3].Height = Math.Clamp((float)Math.Round(25 * scale), 18f, 36f);
