@@ -315,7 +315,7 @@ internal sealed partial class QuickTestForm : Form
     /// </summary>
     private void BuildUi()
     {
-        TableLayoutPanel rootPanel = new()
+        TableLayoutPanel root = new()
         {
             Dock = DockStyle.Fill,
             BackColor = Theme.Background,
@@ -323,8 +323,7 @@ internal sealed partial class QuickTestForm : Form
             ColumnCount = 1,
             RowCount = 4
         };
-        _rootLayout = rootPanel;
-        TableLayoutPanel root = rootPanel;
+        _rootLayout = root;
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 7.7f));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 12.2f));
         root.RowStyles.Add(new RowStyle(SizeType.Percent, 71.6f));
@@ -345,7 +344,7 @@ internal sealed partial class QuickTestForm : Form
             root.Controls.Add(BuildFooter(), 0, 3);
             return;
         }
-        TableLayoutPanel contentPanel = new()
+        TableLayoutPanel content = new()
         {
             Dock = DockStyle.Fill,
             BackColor = Theme.Background,
@@ -354,8 +353,7 @@ internal sealed partial class QuickTestForm : Form
             Padding = new Padding(0, 1, 0, 0),
             Margin = Padding.Empty
         };
-        _contentLayout = contentPanel;
-        TableLayoutPanel content = contentPanel;
+        _contentLayout = content;
         // The laptop layout splits the width 67.5% for the input panel and 32.5% for the
         // right-hand stack.
         content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 67.5f));
@@ -363,7 +361,7 @@ internal sealed partial class QuickTestForm : Form
         root.Controls.Add(content, 0, 2);
         content.Controls.Add(BuildInputPanel(), 0, 0);
 
-        TableLayoutPanel rightPanel = new()
+        TableLayoutPanel right = new()
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -371,8 +369,7 @@ internal sealed partial class QuickTestForm : Form
             BackColor = Theme.Background,
             Margin = Padding.Empty
         };
-        _rightLayout = rightPanel;
-        TableLayoutPanel right = rightPanel;
+        _rightLayout = right;
         // The right-hand stack of camera, USB, audio and network rows uses 28 / 26.5 / 19.5 / 26
         // percent, totalling 100.
         right.RowStyles.Add(new RowStyle(SizeType.Percent, 28f));
