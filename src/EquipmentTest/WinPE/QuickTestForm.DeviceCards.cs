@@ -31,7 +31,7 @@ internal sealed partial class QuickTestForm : Form
         /// </summary>
         private Control BuildInspectionActionsPanel()
         {
-            var panel = (Control)Card("INSPEÇÃO FÍSICA", "");
+            var panel = Card("INSPEÇÃO FÍSICA", "");
             panel.Dock = DockStyle.Fill; panel.Margin = new Padding(3);
             // The 30 px top padding pushes the buttons down and leaves room at the top of the
             // card. The 50/50 column styles below give each button half the width.
@@ -69,27 +69,27 @@ internal sealed partial class QuickTestForm : Form
         {
             Panel panel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(3, 8, 3, 6), Margin = Padding.Empty };
             var card = Card("TOUCHPAD E TRACKPOINT"); card.Dock = DockStyle.Fill; panel.Controls.Add(card);
-            var row = new TableLayoutPanel
+            var grid = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2,
                 Padding = new Padding(7, 34, 7, 4), BackColor = Theme.Surface
             };
             // The first row takes all spare height for the two devices. The second row is fixed at
             // 11 px for the status line.
-            row.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            row.RowStyles.Add(new RowStyle(SizeType.Absolute, 11));
-            row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 51));
-            row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 49));
-            row.Controls.Add(BuildTouchpadDiagnostic(), 0, 0);
+            grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 11));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 51));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 49));
+            grid.Controls.Add(BuildTouchpadDiagnostic(), 0, 0);
             // The trackpoint indicator labels are written into _trackPointIndicators by key. Its
             // "move" definition is skipped by BuildPointerDevice when the button chips are
             // created.
-            row.Controls.Add(BuildPointerDevice("TRACKPOINT", PointerMode.TrackPoint, Theme.Purple, _trackPointIndicators,
+            grid.Controls.Add(BuildPointerDevice("TRACKPOINT", PointerMode.TrackPoint, Theme.Purple, _trackPointIndicators,
                 new[] { ("move","MOVIMENTO"), ("left","BOTÃO E"), ("middle","BOTÃO M"), ("right","BOTÃO D") }), 1, 0);
             // The status label spans both columns, so a touchpad or trackpoint message can use the
             // full card width.
-            _pointerStatus.Dock = DockStyle.Fill; row.Controls.Add(_pointerStatus, 0, 1); row.SetColumnSpan(_pointerStatus, 2);
-            card.Controls.Add(row);
+            _pointerStatus.Dock = DockStyle.Fill; grid.Controls.Add(_pointerStatus, 0, 1); grid.SetColumnSpan(_pointerStatus, 2);
+            card.Controls.Add(grid);
             _pointerStatus.Text = "TOUCHPAD · clique na área e mova por 10s sem levantar o dedo";
             return panel;
         }
