@@ -16,7 +16,7 @@ internal sealed partial class QuickTestForm : Form
 {
     /// <summary>
     /// One static list of five keyboard profiles shared by every instance. Each entry passes a
-    /// display label, two flags and a layout code string, in that order.
+    /// display label, the ABNT2 flag, the Windows layout code and the compact flag, in that order.
     /// </summary>
     private static readonly IReadOnlyList<KeyboardProfile> KeyboardProfiles =
     [
