@@ -241,18 +241,18 @@ internal static class HardwareProbe
             }
 
             var stringsStart = offset + length;
-            var strings = stringsStart;
+            var stringsEnd = stringsStart;
             // The string area after the formatted part ends with two zero bytes; for example, a
             // 40-byte structure at offset 8 starts its strings at 48, and the scan stops on the
             // first of the two zeros.
-            while (strings + 1 < limit && (raw[strings] != 0 || raw[strings + 1] != 0))
+            while (stringsEnd + 1 < limit && (raw[stringsEnd] != 0 || raw[stringsEnd + 1] != 0))
             {
-                strings++;
+                stringsEnd++;
             }
 
             // Steps past the double zero to the start of the next structure, clamped to the limit
             // so the outer loop ends cleanly.
-            strings = Math.Min(limit, strings + 2);
+            stringsEnd = Math.Min(limit, stringsEnd + 2);
 
             if (type == 17 && length >= 27)
             {
@@ -264,14 +264,14 @@ internal static class HardwareProbe
                 // 0.
                 if (size16 > 0 && size16 < 0x7FFF)
                 {
-                    bytes = ((size16 & 0x8000) != 0 ? (ulong)(size16 & 0x7FFF) * 1024UL : (ulong)size16 * 1024UL * 1024UL);
+                    bytes = ((size16 & 0x8000) != 0 ? (ulong)(size16 & 0x7FFF) * 1024UL : size16 * 1024UL * 1024UL);
                 }
                 else if (size16 == 0x7FFF && length >= 32)
                 {
                     bytes = U32(raw, offset + 28) * 1024UL * 1024UL;
                 }
 
-                var locator = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 16]);
+                var locator = ReadSmbiosString(raw, stringsStart, stringsEnd, raw[offset + 16]);
                 if (string.IsNullOrWhiteSpace(locator))
                 {
                     // A module without a locator string gets a position-based name, for example
@@ -279,9 +279,9 @@ internal static class HardwareProbe
                     locator = $"Slot {slots.Count + 1}";
                 }
 
-                var manufacturer = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 23]);
+                var manufacturer = ReadSmbiosString(raw, stringsStart, stringsEnd, raw[offset + 23]);
                 // Offset 26 holds the part number string (the serial number's is at 24).
-                var partNumber = ReadSmbiosString(raw, stringsStart, strings, raw[offset + 26]);
+                var partNumber = ReadSmbiosString(raw, stringsStart, stringsEnd, raw[offset + 26]);
                 // Longer structures read the speed from offset 32, shorter ones from offset 21.
                 var speed = length >= 34 ? U16(raw, offset + 32) : U16(raw, offset + 21);
                 slots.Add(new MemorySlot(locator, bytes, speed, manufacturer, partNumber));
@@ -293,7 +293,7 @@ internal static class HardwareProbe
                 break;
             }
 
-            offset = strings;
+            offset = stringsEnd;
         }
 
         return slots;
@@ -416,12 +416,12 @@ internal static class HardwareProbe
 
     private static long TryGetDiskLength(SafeFileHandle handle)
     {
-        var query = new byte[8];
+        var lengthBuffer = new byte[8];
         // Tries the query that returns the length as a single 8-byte value first, then falls back
         // to a larger result whose 64-bit length sits at offset 24; 0 means both failed.
-        if (DeviceIoControl(handle, 0x0007405C, null, 0, query, query.Length, out var returned, nint.Zero) && returned >= 8)
+        if (DeviceIoControl(handle, 0x0007405C, null, 0, lengthBuffer, lengthBuffer.Length, out var returned, nint.Zero) && returned >= 8)
         {
-            return BitConverter.ToInt64(query, 0);
+            return BitConverter.ToInt64(lengthBuffer, 0);
         }
 
         var geometry = new byte[256];
