@@ -42,7 +42,7 @@ sealed class PortalSyncService : IDisposable
     /// Web defaults give camelCase property names on output, and case-insensitive reading accepts
     /// server replies in any casing.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         PropertyNameCaseInsensitive = true,
         WriteIndented = true
@@ -63,19 +63,19 @@ sealed class PortalSyncService : IDisposable
             appName="LORVIMEX Teste Rápido Portable",
             clientName="LORVIMEX Teste Rápido Portable",
             appVersion=Application.ProductVersion
-        }, options: Json);
+        }, options: JsonOptions);
         using var response = await _http.SendAsync(request, cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(ReadError(body, $"Servidor respondeu {(int)response.StatusCode}."));
         // A body that deserializes to null, such as the JSON literal null, throws instead of
         // returning.
-        return JsonSerializer.Deserialize<LoginResult>(body, Json) ?? throw new InvalidOperationException("Resposta de login inválida.");
+        return JsonSerializer.Deserialize<LoginResult>(body, JsonOptions) ?? throw new InvalidOperationException("Resposta de login inválida.");
     }
 
     public async Task<string> RequestPasswordResetAsync(QuickTestSettings settings, string identity, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(settings, "password-reset-request.php"));
-        request.Content = JsonContent.Create(new { identity = identity.Trim() }, options: Json);
+        request.Content = JsonContent.Create(new { identity = identity.Trim() }, options: JsonOptions);
         using var response = await _http.SendAsync(request, cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(ReadError(body, "Não foi possível solicitar a redefinição."));
@@ -101,7 +101,7 @@ sealed class PortalSyncService : IDisposable
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 QueuedDiagnostic? queued;
-                try { queued = JsonSerializer.Deserialize<QueuedDiagnostic>(await File.ReadAllTextAsync(path, cancellationToken), Json); }
+                try { queued = JsonSerializer.Deserialize<QueuedDiagnostic>(await File.ReadAllTextAsync(path, cancellationToken), JsonOptions); }
                 catch (JsonException) { queued = null; }
                 // A file that deserializes to null, or holds no valid JSON, is skipped and left in
                 // the outbox.
@@ -135,7 +135,7 @@ sealed class PortalSyncService : IDisposable
         string final = Path.Combine(_outbox, name), temporary = final + ".tmp";
         // Writing to a .tmp file and then moving it means the *.json pattern used by the flush and
         // PendingCount never sees a half-written file.
-        await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(queued, Json), cancellationToken);
+        await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(queued, JsonOptions), cancellationToken);
         File.Move(temporary, final, overwrite: true);
     }
 
@@ -172,7 +172,7 @@ sealed class PortalSyncService : IDisposable
             components = diagnostic.Results.Select(result => new { componentKey = result.Id, componentName = result.Name, evidenceType = result.EvidenceType, status = StateText(result.State), detail = result.Detail })
         };
         using var request = Authorized(settings, HttpMethod.Post, "diagnostics.php");
-        request.Content = JsonContent.Create(payload, options: Json);
+        request.Content = JsonContent.Create(payload, options: JsonOptions);
         using var response = await _http.SendAsync(request, cancellationToken);
         string body = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException(ReadError(body, $"Servidor respondeu {(int)response.StatusCode}."));
