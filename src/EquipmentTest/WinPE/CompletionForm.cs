@@ -83,7 +83,7 @@ internal sealed class CompletionForm : Form {
     buttons.Controls.Add(save, 1, 0);
     root.Controls.Add(buttons, 0, 5);
   }
-  private static void ConfigureIdentity(TextBox input, string value, string placeholder) {
+  private static void ConfigureIdentity(TextBox input, string value, string accessibleName) {
     input.Dock = DockStyle.Fill;
     input.Text = value;
     input.BackColor = Theme.SurfaceAlt;
@@ -92,7 +92,7 @@ internal sealed class CompletionForm : Form {
     input.Margin = new(2, 6, 6, 6);
     // The caption only goes to AccessibleName; the visible captions are the separate labels placed
     // under the fields.
-    input.AccessibleName = placeholder;
+    input.AccessibleName = accessibleName;
   }
   private static Control ComponentList<T>(string title, IEnumerable<T> values, Dictionary<T, YesNoSelector> selections, Func<T, string> describe) {
     var card = new GlowCardPanel { Dock = DockStyle.Fill, Padding = new(10, 32, 10, 8), Margin = new(2, 5, 2, 5), AccentStart = Theme.Cyan, AccentEnd = Theme.Purple, Radius = 9 };

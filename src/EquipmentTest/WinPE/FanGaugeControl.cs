@@ -83,7 +83,7 @@ internal sealed class FanGaugeControl : Control
         using Pen glow = new(Color.FromArgb(42, activeColor), Math.Max(8F, size * .07F));
         using Pen progress = new(activeColor, Math.Max(2F, size * .025F)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         using Pen purpleGlow = new(Theme.Purple, Math.Max(2F, size * .02F)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-        using Pen blade = new(Color.FromArgb(135, 172, 194), Math.Max(2F, size * .035F));
+        using Pen hubPen = new(Color.FromArgb(135, 172, 194), Math.Max(2F, size * .035F));
         // The three arcs have fixed sweeps that do not depend on Rpm. Only their color changes
         // with Active.
         e.Graphics.DrawArc(glow, rect, -80, 300);
@@ -95,7 +95,7 @@ internal sealed class FanGaugeControl : Control
         RectangleF hub = RectangleF.Inflate(rect, -size * 0.11F, -size * 0.11F);
         using LinearGradientBrush hubBrush = new(hub, Color.FromArgb(91, 104, 119), Color.FromArgb(5, 12, 21), 45F);
         e.Graphics.FillEllipse(hubBrush, hub);
-        e.Graphics.DrawEllipse(blade, hub);
+        e.Graphics.DrawEllipse(hubPen, hub);
 
         // Saving the state before moving the origin to the dial centre lets Restore at the end
         // undo the translate and the rotations in one step.

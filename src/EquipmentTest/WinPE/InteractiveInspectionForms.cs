@@ -59,7 +59,7 @@ internal sealed class YesNoSelector : UserControl
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 78));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 78));
-        var text = new Label
+        var caption = new Label
         {
             Text = label,
             Dock = DockStyle.Fill,
@@ -70,7 +70,7 @@ internal sealed class YesNoSelector : UserControl
         };
         _yes = Choice("SIM", Theme.Green, (_, _) => Value = true);
         _no = Choice("NÃO", Theme.Red, (_, _) => Value = false);
-        table.Controls.Add(text, 0, 0);
+        table.Controls.Add(caption, 0, 0);
         table.Controls.Add(_yes, 1, 0);
         table.Controls.Add(_no, 2, 0);
         Controls.Add(table);
