@@ -246,7 +246,7 @@ internal sealed class SettingsForm : Form
         {
             // The with expression produces a new record, so the settings passed in are not altered
             // by reading this property.
-            var settings = _current with
+            return _current with
             {
                 StartWithWindows = _startWithWindows.Checked,
                 FullScreen = _fullScreen.Checked,
@@ -260,7 +260,6 @@ internal sealed class SettingsForm : Form
                 AssetPrinterName = _assetPrinter.Text.Trim(),
                 DefectPrinterName = _defectPrinter.Text.Trim()
             };
-            return settings;
         }
     }
 
