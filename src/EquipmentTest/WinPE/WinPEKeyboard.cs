@@ -291,7 +291,7 @@ internal sealed class LoginForm : System.Windows.Forms.Form
         AcceptButton = _login;
         // Puts the caret where typing is still needed: the password box when the username is
         // already filled in, otherwise the username box.
-        Shown += (_, _) => (_username.TextLength > 0 ? (System.Windows.Forms.Control)_password : _username).Focus();
+        Shown += (_, _) => (_username.TextLength > 0 ? _password : _username).Focus();
     }
 
     /// <summary>
