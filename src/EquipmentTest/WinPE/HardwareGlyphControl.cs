@@ -20,7 +20,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using WindowsFormsPanel = System.Windows.Forms.Panel;
 
 namespace Lorvimex.EquipmentTest.WinPE;
 
@@ -80,7 +79,7 @@ internal sealed class HardwareGlyphControl : Control
             {
                 // The label text is drawn in both passes in the accent color. Only the outline and
                 // the underline use the pen.
-                GraphicsExtensions.DrawRoundedRectangle(e.Graphics, current, rectangle, 4);
+                e.Graphics.DrawRoundedRectangle(current, rectangle, 4);
                 using Font font = Theme.Font(6.5F, FontStyle.Bold);
                 TextRenderer.DrawText(
                     e.Graphics,
