@@ -17,11 +17,10 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using WindowsFormsPanel = System.Windows.Forms.Panel;
 
 namespace Lorvimex.EquipmentTest.WinPE;
 
-internal sealed class GlowCardPanel : WindowsFormsPanel
+internal sealed class GlowCardPanel : Panel
 {
     public Color AccentStart { get; set; } = Theme.Cyan;
     public Color AccentEnd { get; set; } = Theme.Purple;

@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using WindowsFormsPanel = System.Windows.Forms.Panel;
 
 namespace Lorvimex.EquipmentTest.WinPE;
 
