@@ -324,8 +324,8 @@ internal sealed partial class QuickTestForm : Form
 
     /// <summary>
     /// Builds two indicators in the centre columns, using 33/17/17/33 centring, close to the
-    /// keyboard action row's 32/18/18/32. They are stored in _touchpadIndicators under "left" and "right", so
-    /// lookups must use those exact strings, and a second call replaces the entries.
+    /// keyboard action row's 32/18/18/32. They are stored in _touchpadIndicators under "left" and
+    /// "right", so lookups must use those exact strings, and a second call replaces the entries.
     /// </summary>
     Control BuildTouchpadButtons()
     {
